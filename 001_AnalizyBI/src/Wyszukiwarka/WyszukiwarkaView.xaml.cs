@@ -161,7 +161,7 @@ namespace AnalizyBI.Wyszukiwarka
                                     "zamówienia) albo jednego z przykładów:";
             else
                 textNaglowek.Text = "Znaleziono " +
-                    Pulpit.Licz(_wyniki.Count, "raport", "raporty", "raportów") +
+                    BI.Dane.Raporty.Pulpit.Licz(_wyniki.Count, "raport", "raporty", "raportów") +
                     " we wszystkich zakładkach:";
         }
 

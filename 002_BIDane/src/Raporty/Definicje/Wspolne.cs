@@ -173,7 +173,7 @@ namespace BI.Dane.Raporty.Definicje
         #region Filtry
 
         /// <summary>Filtry nagłówka dokumentu; <paramref name="typyDok"/> — slownik typów właściwy katalogowi (sprzedaż/zakup/towarowe/magazynowe).</summary>
-        public static IEnumerable<DefinicjaFiltru> FiltryDokumentu(ESlownik typyDok)
+        public static IEnumerable<DefinicjaFiltru> FiltryDokumentu(ESlownik typyDok = ESlownik.TypyDokSprzedazy)
         {
             yield return new DefinicjaFiltru("magazyn", "Magazyn", ESlownik.Magazyny, "d.dok_MagId IN ({in})");
             yield return new DefinicjaFiltru("typdok", "Typ dokumentu", typyDok, "d.dok_Typ IN ({in})");
