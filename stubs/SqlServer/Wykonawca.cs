@@ -54,15 +54,25 @@ namespace SqlServerZastepczy
                 }
                 var bazy = await Bazy.Lista(ustawienia);
                 przep = Przepisywacz.Przepisz(sql, parametry.Select(p => p.Nazwa), bazy);
-                Dziennik.Pisz("[" + baza + "] " + sql.Trim() + "\n  => " + przep.Sql);
+                Dziennik.Pisz("[" + baza + "] " + Regex.Replace(sql.Trim(), @"\s+", " ").Substring(0, Math.Min(150, Regex.Replace(sql.Trim(), @"\s+", " ").Length)));
                 if (przep.Sql.Trim(';', ' ') == "")
                     odp.Done(tokenKonca, 0, 0, 0);
                 else
-                    await Zapytanie(odp, przep, parametry, tokenKonca);
+                {
+                    // Tekst idzie jako typ nieokreślony: PostgreSQL dobiera typ z kontekstu, jak SQL Server
+                    // niejawnie konwertuje nvarchar ('1' = 1, '2026-01-01' < data); gdy kontekstu brak — jako text.
+                    try { await Zapytanie(odp, przep, parametry, tokenKonca, NpgsqlDbType.Unknown); }
+                    catch (PostgresException ex) when (ex.SqlState == "42P18" || ex.SqlState == "42725")
+                    {
+                        odp = new PisarzTds();
+                        await Zapytanie(odp, przep, parametry, tokenKonca, NpgsqlDbType.Text);
+                    }
+                }
             }
             catch (Exception ex) when (anulowane) { Dziennik.Pisz("przerwane: " + ex.Message); }
             catch (BladSql ex)
             {
+                Dziennik.Pisz("błąd " + ex.Numer + ": " + ex.Message + "\n" + sql);
                 odp = new PisarzTds();
                 odp.Blad(ex.Numer, 16, ex.Message);
                 odp.Done(tokenKonca, 2, 0, 0);
@@ -70,7 +80,7 @@ namespace SqlServerZastepczy
             catch (PostgresException ex)
             {
                 var (numer, tresc) = Bledy.Mapuj(ex, przep);
-                Dziennik.Pisz("błąd PostgreSQL " + ex.SqlState + ": " + ex.MessageText + " → " + numer);
+                Dziennik.Pisz("błąd PostgreSQL " + ex.SqlState + ": " + ex.MessageText + " → " + numer + "\n" + sql + "\n  => " + przep?.Sql);
                 odp = new PisarzTds();
                 odp.Blad(numer, 16, tresc);
                 odp.Done(tokenKonca, 2, 0, 0);
@@ -79,7 +89,7 @@ namespace SqlServerZastepczy
             return odp;
         }
 
-        private async Task Zapytanie(PisarzTds odp, WynikPrzepisania przep, List<ParametrRpc> parametry, byte tokenKonca)
+        private async Task Zapytanie(PisarzTds odp, WynikPrzepisania przep, List<ParametrRpc> parametry, byte tokenKonca, NpgsqlDbType typTekstu)
         {
             await using var pol = new NpgsqlConnection(ustawienia.PolaczeniePg(baza));
             await pol.OpenAsync();
@@ -87,7 +97,7 @@ namespace SqlServerZastepczy
             foreach (var nazwa in przep.Parametry)
             {
                 var p = parametry.First(x => x.Nazwa.ToLowerInvariant() == nazwa);
-                polecenie.Parameters.Add(new NpgsqlParameter { NpgsqlDbType = TypPg(p.Typ), Value = p.Wartosc ?? DBNull.Value });
+                polecenie.Parameters.Add(new NpgsqlParameter { NpgsqlDbType = p.Typ == ETypParametru.Tekst ? typTekstu : TypPg(p.Typ), Value = p.Wartosc ?? DBNull.Value });
             }
             if (anulowane) return;
             var zestawy = new List<(List<KolumnaTds>, List<object[]>)>();

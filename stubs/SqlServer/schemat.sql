@@ -18,7 +18,7 @@ CREATE TABLE dok__Dokument (dok_Id integer PRIMARY KEY, dok_Typ integer NOT NULL
     dok_Status integer NOT NULL, dok_StatusEx integer, dok_NrPelny varchar(30) NOT NULL, dok_NrPelnyOryg varchar(30) NOT NULL DEFAULT '',
     dok_DataWyst timestamp NOT NULL, dok_DataMag timestamp NOT NULL, dok_DataOtrzym timestamp, dok_PlatTermin timestamp,
     dok_TerminRealizacji timestamp, dok_MagId integer, dok_KatId integer, dok_PersonelId integer, dok_Wystawil varchar(40) NOT NULL DEFAULT '',
-    dok_PlatnikId integer, dok_OdbiorcaId integer, dok_DoDokId integer, dok_PlatId integer, dok_Waluta varchar(3) DEFAULT 'PLN',
+    dok_PlatnikId integer, dok_OdbiorcaId integer, dok_DoDokId integer, dok_PlatId integer, dok_TransakcjaId integer, dok_Waluta varchar(3) DEFAULT 'PLN',
     dok_WalutaKurs numeric(19,4) NOT NULL DEFAULT 1, dok_CenyPoziom integer, dok_RabatProc numeric(19,4) NOT NULL DEFAULT 0,
     dok_WartNetto numeric(19,4) NOT NULL DEFAULT 0, dok_WartVat numeric(19,4) NOT NULL DEFAULT 0, dok_WartBrutto numeric(19,4) NOT NULL DEFAULT 0,
     dok_KwDoZaplaty numeric(19,4), dok_KwGotowka numeric(19,4), dok_KwKarta numeric(19,4), dok_KwPrzelew numeric(19,4),

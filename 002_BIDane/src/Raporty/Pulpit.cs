@@ -152,7 +152,7 @@ namespace BI.Dane.Raporty
         {
             var par = Parametry(raportId, ctx);
             var w = Raport(raportId, par, ctx, ct);
-            return new WynikKafla { Wskazniki = w.Kpi.ToList(), Podpis = Podpis(raportId, par), Parametry = par };
+            return new WynikKafla { Wskazniki = w.Kpi.ToList(), Podpis = Podpis(raportId, par, ctx), Parametry = par };
         }
 
         /// <summary>Pierwsze wiersze raportu pogrupowanego po jednym wymiarze, od największej sprzedaży netto.</summary>
@@ -162,7 +162,7 @@ namespace BI.Dane.Raporty
             par.Wymiary = new List<string> { wymiar };
             var w = Raport(raportId, par, ctx, ct);
             ZostawWiersze(w, w.Tabela.Rows.Cast<DataRow>().OrderByDescending(r => Liczba(r["netto"])).Take(DlugoscListy));
-            return new WynikKafla { Wynik = w, Podpis = Podpis(raportId, par) + " · sprzedaż netto", Parametry = par };
+            return new WynikKafla { Wynik = w, Podpis = Podpis(raportId, par, ctx) + " · sprzedaż netto", Parametry = par };
         }
 
         /// <summary>Saldo należności w przedziałach wieku — w kolejności przedziałów, nie kwot.</summary>
@@ -172,7 +172,7 @@ namespace BI.Dane.Raporty
             par.Wymiary = new List<string> { "przedzial" };
             var w = Raport("FIN-01", par, ctx, ct);
             ZostawWiersze(w, w.Tabela.Rows.Cast<DataRow>().OrderBy(r => Convert.ToString(r["przedzial"], CultureInfo.InvariantCulture), StringComparer.Ordinal));
-            return new WynikKafla { Wynik = w, Podpis = Podpis("FIN-01", par) + " · saldo", Parametry = par };
+            return new WynikKafla { Wynik = w, Podpis = Podpis("FIN-01", par, ctx) + " · saldo", Parametry = par };
         }
 
         /// <summary>
@@ -225,60 +225,64 @@ namespace BI.Dane.Raporty
         }
 
         /// <summary>
-        /// Sprzedaż dziś, w tym miesiącu i w tym roku — każdy okres z SPR-01 z porównaniem do poprzedniego takiego samego okresu.
+        /// Sprzedaż dziś, od początku miesiąca i od początku roku wobec poprzedniego okresu tej samej długości — wskaźniki
+        /// raportu PUL-01 (<see cref="Definicje.DefinicjePulpit.Wskazniki"/>), a na wykresie obok sprzedaży liczba dokumentów
+        /// tych okresów z SPR-01 po dniach.
         /// </summary>
         private static WynikKafla Sprzedaz(KontekstRaportu ctx, CancellationToken ct)
         {
+            var kpi = Definicje.DefinicjePulpit.Wskazniki(ctx, ct);
             var dzis = ctx.Dzis.Date;
             var okresy = new[]
             {
-                Tuple.Create("Dziś", new Okres(dzis, dzis.AddDays(1))),
-                Tuple.Create("Miesiąc", new Okres(new DateTime(dzis.Year, dzis.Month, 1), dzis.AddDays(1))),
-                Tuple.Create("Rok", new Okres(new DateTime(dzis.Year, 1, 1), dzis.AddDays(1)))
+                Tuple.Create("Dziś", "netto_dzis", new Okres(dzis, dzis.AddDays(1))),
+                Tuple.Create("Miesiąc", "netto_mies", new Okres(new DateTime(dzis.Year, dzis.Month, 1), dzis.AddDays(1))),
+                Tuple.Create("Rok", "netto_rok", new Okres(new DateTime(dzis.Year, 1, 1), dzis.AddDays(1)))
             };
+            // Dokument ma jedną datę, więc dokumenty okresu to suma dokumentów jego dni — jedno zapytanie na wszystkie okresy.
+            var par = Parametry("SPR-01", ctx, new Okres(okresy.Min(o => o.Item3.DoPorownania(EPorownanie.Okres).Od), dzis.AddDays(1)));
+            par.Wymiary = new List<string> { "dzien" };
+            par.Miary = new List<string> { "dokumenty" };
+            var dni = SilnikRaportow.WykonajAgregat(KatalogRaportow.Znajdz("SPR-01"), par, ctx, ct).Tabela.Rows.Cast<DataRow>()
+                .Where(r => r["dzien"] is DateTime).ToList();
+            Func<Okres, decimal> dokumenty = o => dni.Where(r => (DateTime)r["dzien"] >= o.Od && (DateTime)r["dzien"] < o.Do).Sum(r => Liczba(r["dokumenty"]));
+
             var t = new DataTable("sprzedaz");
             t.Columns.Add("etykieta", typeof(string));
             t.Columns.Add("biez_n", typeof(decimal));
             t.Columns.Add("poprz_n", typeof(decimal));
             t.Columns.Add("biez", typeof(decimal));
             t.Columns.Add("poprz", typeof(decimal));
-            var wynik = new WynikKafla();
             foreach (var o in okresy)
             {
-                ct.ThrowIfCancellationRequested();
-                var par = Parametry("SPR-01", ctx, o.Item2);
-                par.Porownanie = EPorownanie.Okres;
-                var w = Raport("SPR-01", par, ctx, ct);
-                var netto = w.Kpi.First(k => k.Id == "netto");
-                var dok = w.Kpi.First(k => k.Id == "dokumenty");
-                t.Rows.Add(o.Item1, dok.Wartosc ?? 0, dok.Poprzednia ?? 0, netto.Wartosc ?? 0, netto.Poprzednia ?? 0);
-                wynik.Wskazniki.Add(new Kpi { Id = netto.Id, Nazwa = "Sprzedaż netto — " + o.Item1.ToLowerInvariant(), Wartosc = netto.Wartosc,
-                    Poprzednia = netto.Poprzednia, Format = netto.Format, Opis = netto.Opis, OpisPorownania = netto.OpisPorownania,
-                    PorownanieBezDanych = netto.PorownanieBezDanych });
-                if (o.Item1 == "Miesiąc")
-                {
-                    wynik.Parametry = par;
-                    wynik.Wskazniki.AddRange(w.Kpi.Where(k => k.Id != "netto"));
-                }
+                var netto = kpi.First(k => k.Id == o.Item2);
+                t.Rows.Add(o.Item1, dokumenty(o.Item3), dokumenty(o.Item3.DoPorownania(EPorownanie.Okres)), netto.Wartosc ?? 0m, netto.Poprzednia ?? 0m);
             }
             var kolEtykiety = new KolumnaWyniku { Nazwa = "etykieta", Naglowek = "Okres", Format = EFormat.Tekst, Wymiar = true };
-            wynik.Wynik = new WynikRaportu
+            var wynik = new WynikRaportu
             {
                 Tabela = t,
                 Kolumny =
                 {
                     kolEtykiety,
                     new KolumnaWyniku { Nazwa = "biez_n", Naglowek = "Dokumenty — bieżący okres", Format = EFormat.Liczba },
-                    new KolumnaWyniku { Nazwa = "poprz_n", Naglowek = "Dokumenty — poprzedni okres", Format = EFormat.Liczba },
+                    new KolumnaWyniku { Nazwa = "poprz_n", Naglowek = "Dokumenty — poprzedni okres tej samej długości", Format = EFormat.Liczba },
                     new KolumnaWyniku { Nazwa = "biez", Naglowek = "Sprzedaż netto — bieżący okres", Format = EFormat.Kwota },
-                    new KolumnaWyniku { Nazwa = "poprz", Naglowek = "Sprzedaż netto — poprzedni okres", Format = EFormat.Kwota }
+                    new KolumnaWyniku { Nazwa = "poprz", Naglowek = "Sprzedaż netto — poprzedni okres tej samej długości", Format = EFormat.Kwota }
                 },
                 KolumnyWymiarow = { kolEtykiety }
             };
-            wynik.Podpis = "stan na " + Data(dzis) + " · porównanie z poprzednim takim samym okresem";
-            wynik.RaportId = "SPR-01";
-            return wynik;
+            return new WynikKafla
+            {
+                Wynik = wynik,
+                // Należności, zobowiązania i magazyn mają swoje kafle.
+                Wskazniki = kpi.Where(k => !KpiInnychKafli.Contains(k.Id)).ToList(),
+                Podpis = "stan na " + Data(dzis) + " · sprzedaż wobec poprzedniego okresu tej samej długości"
+            };
         }
+
+        /// <summary>Wskaźniki PUL-01 pokazywane na kaflach należności, zobowiązań i magazynu.</summary>
+        private static readonly string[] KpiInnychKafli = { "naleznosci", "nal_po_terminie", "zob_7dni", "magazyn" };
 
         /// <summary>Warunki, które raporty już wskazują — każdy z raportem i parametrami, które pokazują te same pozycje.</summary>
         private static WynikKafla Alerty(KontekstRaportu ctx, CancellationToken ct)
@@ -355,9 +359,9 @@ namespace BI.Dane.Raporty
         }
 
         /// <summary>Podpis okresu: raport ze stanem na dziś albo zakres dat.</summary>
-        private static string Podpis(string raportId, ParametryRaportu par)
+        private static string Podpis(string raportId, ParametryRaportu par, KontekstRaportu ctx)
         {
-            return KatalogRaportow.Znajdz(raportId).MaOkres ? par.Okres.ToString() : "stan na " + Data(par.Okres.Od);
+            return KatalogRaportow.Znajdz(raportId).MaOkres ? par.Okres.ToString() : "stan na " + Data(ctx.Dzis);
         }
 
         /// <summary>Zostawia w tabeli wyniku tylko podane wiersze, w podanej kolejności.</summary>

@@ -263,7 +263,8 @@ namespace BI.Dane.Raporty
             var kolejka = new Queue<string>(ids);
             while (kolejka.Count > 0)
             {
-                var m = def.Miary.FirstOrDefault(x => x.Id == kolejka.Dequeue());
+                var id = kolejka.Dequeue();
+                var m = def.Miary.FirstOrDefault(x => x.Id == id);
                 if (m == null || m.Sumowanie != ESumowanie.Przelicz) continue;
                 foreach (var s in new[] { m.Licznik, m.Mianownik })
                     if (s != null && def.Miary.Any(x => x.Id == s) && ids.Add(s)) kolejka.Enqueue(s);

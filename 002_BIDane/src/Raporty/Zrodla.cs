@@ -136,9 +136,12 @@ namespace BI.Dane.Raporty
                 .Join("c", "LEFT JOIN dbo.tw_Cena c ON c.tc_IdTowar = t.tw_Id");
         }
 
-        /// <summary>Koszt własny i pozycje z kosztem szacowanym całego dokumentu d (kosz.koszt, kosz.szac).</summary>
+        /// <summary>
+        /// Koszt własny całego dokumentu d ze znakiem pozycji, jak jego kwoty (kosz.koszt), i pozycje z kosztem
+        /// szacowanym (kosz.szac).
+        /// </summary>
         private const string KosztDokumentu =
-            "OUTER APPLY (SELECT SUM(" + SqlWspolne.KosztPozycji + ") AS koszt, SUM(" + SqlWspolne.KosztSzacowany + ") AS szac\n"
+            "OUTER APPLY (SELECT SUM(" + SqlWspolne.KosztPozycji + " * p.ob_Znak) AS koszt, SUM(" + SqlWspolne.KosztSzacowany + ") AS szac\n"
             + "       FROM dbo.dok_Pozycja p LEFT JOIN dbo.tw_Cena c ON c.tc_IdTowar = p.ob_TowId WHERE p.ob_DokHanId = d.dok_Id) kosz";
 
         /// <summary>Lista cech (tekst po przecinku) dla kolumny id obiektu.</summary>
@@ -164,11 +167,14 @@ CROSS APPLY (SELECT " + ZnakSprzedazy + @" AS znak) z")
             .Join("pk", "LEFT JOIN (SELECT d1.dok_PlatnikId AS kh, MIN(d1.dok_DataWyst) AS pierwszy FROM dbo.dok__Dokument d1 WHERE d1.dok_Status = 1 AND d1.dok_Typ IN (2, 21) GROUP BY d1.dok_PlatnikId) pk ON pk.kh = d.dok_PlatnikId")
             .Join("opl", SqlWspolne.OpoznieniePlatnosci("d.dok_PlatnikId"))), "d.dok_PlatnikId"));
 
-        /// <summary>Nagłówki dokumentów sprzedaży (ten sam zestaw co pozycje); z.znak = −1 dla KFS, KFM, ZW.</summary>
+        /// <summary>
+        /// Nagłówki dokumentów sprzedaży (ten sam zestaw co pozycje). Kwoty korekt KFS/KFM są zapisane ze znakiem
+        /// różnicy, kwoty ZW — dodatnio, więc z.znak = −1 tylko dla ZW (jak w DSO raportu terminowości).
+        /// </summary>
         public static readonly ZrodloDanych SprzedazNaglowki = JoinyKontrahenta(JoinyDokumentu(
             new ZrodloDanych("sprzedaz_nag", @"
 FROM dbo.dok__Dokument d
-CROSS APPLY (SELECT CASE WHEN d.dok_Typ IN (6, 14, 67) THEN -1 ELSE 1 END AS znak WHERE " + WarunekSprzedazy + @") z")
+CROSS APPLY (SELECT CASE WHEN d.dok_Typ = 14 THEN -1 ELSE 1 END AS znak WHERE " + WarunekSprzedazy + @") z")
             .Daty("d.dok_DataWyst", "d.dok_DataMag")
             .BezKorekt(BezKorektSprzedazy)
             .Join("ao", "LEFT JOIN dbo.adr__Ewid ao ON ao.adr_IdObiektu = d.dok_OdbiorcaId AND ao.adr_TypAdresu = 1")
@@ -188,11 +194,11 @@ CROSS APPLY (SELECT p.ob_Znak AS znak) z")
             .Join("tg", "LEFT JOIN (SELECT t2.tw_IdPodstDostawca AS kh, COUNT(*) AS n FROM dbo.tw__Towar t2 WHERE t2.tw_IdPodstDostawca IS NOT NULL GROUP BY t2.tw_IdPodstDostawca) tg ON tg.kh = d.dok_PlatnikId")
             .Join("zob", SaldoRozrachunkow("zob", 40, "d.dok_PlatnikId"))), "d.dok_PlatnikId"));
 
-        /// <summary>Nagłówki FZ, KFZ (z.znak = −1) i zamówień do dostawców ZD.</summary>
+        /// <summary>Nagłówki FZ, KFZ (kwoty KFZ zapisane ze znakiem różnicy, z.znak = 1) i zamówień do dostawców ZD.</summary>
         public static readonly ZrodloDanych ZakupNaglowki = JoinyKontrahenta(JoinyDokumentu(
             new ZrodloDanych("zakup_nag", @"
 FROM dbo.dok__Dokument d
-CROSS APPLY (SELECT CASE WHEN d.dok_Typ = 5 THEN -1 ELSE 1 END AS znak WHERE (d.dok_Typ IN (1, 5) AND d.dok_Status = 1) OR d.dok_Typ = 15) z")
+CROSS APPLY (SELECT 1 AS znak WHERE (d.dok_Typ IN (1, 5) AND d.dok_Status = 1) OR d.dok_Typ = 15) z")
             .Daty("d.dok_DataWyst", "ISNULL(d.dok_DataOtrzym, d.dok_DataMag)")
             .BezKorekt("d.dok_Typ <> 5")
             .Join("dd", "LEFT JOIN dbo.dok__Dokument dd ON dd.dok_Id = d.dok_DoDokId")), "d.dok_PlatnikId");
@@ -221,15 +227,15 @@ CROSS APPLY (SELECT 1 AS znak WHERE d.dok_Typ IN (15, 16)) z")
 FROM dbo.dok__Dokument d
 CROSS APPLY (SELECT COUNT(*) AS n, MIN(dr.dok_DataWyst) AS pierwsza, MIN(dr.dok_NrPelny) AS nr FROM dbo.dok__Dokument dr
              WHERE dr.dok_DoDokId = d.dok_Id AND dr.dok_Status = 1 AND ((d.dok_Typ = 16 AND dr.dok_Typ IN (2, 21)) OR (d.dok_Typ = 15 AND dr.dok_Typ = 1))) rd
-CROSS APPLY (SELECT q.tw, SUM(q.il_zam) AS il_zam, SUM(q.il_real) AS il_real, SUM(q.w_zam) AS w_zam, SUM(q.w_real) AS w_real,
-                    MAX(rd.nr) AS nr_real, MAX(rd.n) AS dok_real, MAX(rd.pierwsza) AS pierwsza
+CROSS APPLY (SELECT qs.tw, qs.il_zam, qs.il_real, qs.w_zam, qs.w_real, rd.nr AS nr_real, rd.n AS dok_real, rd.pierwsza
+             FROM (SELECT q.tw, SUM(q.il_zam) AS il_zam, SUM(q.il_real) AS il_real, SUM(q.w_zam) AS w_zam, SUM(q.w_real) AS w_real
              FROM (SELECT pz.ob_TowId AS tw, pz.ob_IloscMag AS il_zam, 0 AS il_real, pz.ob_WartNetto AS w_zam, 0 AS w_real FROM dbo.dok_Pozycja pz WHERE pz.ob_DokHanId = d.dok_Id
                    UNION ALL
                    SELECT pr.ob_TowId, 0, pr.ob_IloscMag, 0, pr.ob_WartNetto FROM dbo.dok__Dokument dr JOIN dbo.dok_Pozycja pr ON pr.ob_DokHanId = dr.dok_Id
                    WHERE dr.dok_DoDokId = d.dok_Id AND dr.dok_Status = 1 AND ((d.dok_Typ = 16 AND dr.dok_Typ IN (2, 21)) OR (d.dok_Typ = 15 AND dr.dok_Typ = 1))) q
-             GROUP BY q.tw) x
+             GROUP BY q.tw) qs) x
 JOIN dbo.tw__Towar t ON t.tw_Id = x.tw AND d.dok_Typ IN (15, 16) AND rd.n > 0
-CROSS APPLY (SELECT x.w_zam / NULLIF(x.il_zam, 0) AS cena_zam, x.w_real / NULLIF(x.il_real, 0) AS cena_real) ce
+CROSS APPLY (SELECT ROUND(x.w_zam / NULLIF(x.il_zam, 0), 6) AS cena_zam, ROUND(x.w_real / NULLIF(x.il_real, 0), 6) AS cena_real) ce
 CROSS APPLY (SELECT CASE WHEN x.il_zam > 0 THEN x.w_real - x.il_real * ce.cena_zam ELSE x.w_real END AS roznica_wart,
                     (ce.cena_real - ce.cena_zam) / NULLIF(ce.cena_zam, 0) * 100 AS roznica_proc) ro
 CROSS APPLY (SELECT CASE WHEN x.il_real = 0 THEN 4 WHEN x.il_zam = 0 THEN 5
@@ -255,24 +261,25 @@ CROSS APPLY (SELECT CASE WHEN d.dok_Typ IN (10, 12) THEN 1 WHEN d.dok_Typ IN (9,
             .Join("mdo", "LEFT JOIN dbo.sl_Magazyn mdo ON mdo.mag_Id = d.dok_OdbiorcaId AND d.dok_Typ = 9")), "d.dok_PlatnikId"));
 
         /// <summary>
-        /// Pozycje dokumentu magazynowego typu <paramref name="typ"/> wystawionego samodzielnie (podtyp 0),
+        /// Pozycje dokumentu magazynowego typu <paramref name="typ"/> o statusie z <paramref name="statusy"/> (PZ także 4,
+        /// jak na liście dostaw), wystawionego samodzielnie (podtyp 0),
         /// niepołączonego z fakturą (brak dok_DoDokId i pozycji z dokumentem handlowym); z.wiek = dni od
         /// wystawienia do @dzis, z.znak = 1.
         /// </summary>
-        private static ZrodloDanych BezFaktury(string id, int typ) => JoinyTowaru(JoinyKontrahenta(JoinyDokumentu(
+        private static ZrodloDanych BezFaktury(string id, int typ, string statusy) => JoinyTowaru(JoinyKontrahenta(JoinyDokumentu(
             new ZrodloDanych(id, @"
 FROM dbo.dok__Dokument d
-JOIN dbo.dok_Pozycja p ON p.ob_DokMagId = d.dok_Id AND d.dok_Typ = " + typ + @" AND d.dok_Podtyp = 0 AND d.dok_Status = 1 AND d.dok_DoDokId IS NULL
+JOIN dbo.dok_Pozycja p ON p.ob_DokMagId = d.dok_Id AND d.dok_Typ = " + typ + @" AND d.dok_Podtyp = 0 AND d.dok_Status IN (" + statusy + @") AND d.dok_DoDokId IS NULL
      AND NOT EXISTS (SELECT 1 FROM dbo.dok_Pozycja ph WHERE ph.ob_DokMagId = d.dok_Id AND ph.ob_DokHanId IS NOT NULL)
 JOIN dbo.tw__Towar t ON t.tw_Id = p.ob_TowId
 CROSS APPLY (SELECT DATEDIFF(day, d.dok_DataWyst, @dzis) AS wiek, 1 AS znak) z")
             .Daty("d.dok_DataWyst", "d.dok_DataMag")), "d.dok_PlatnikId"));
 
         /// <summary>WZ bez faktury (wydania niezafakturowane).</summary>
-        public static readonly ZrodloDanych WzBezFaktury = BezFaktury("wz_bez_faktury", 11);
+        public static readonly ZrodloDanych WzBezFaktury = BezFaktury("wz_bez_faktury", 11, "1");
 
-        /// <summary>PZ bez faktury zakupu (przyjęcia niezafakturowane).</summary>
-        public static readonly ZrodloDanych PzBezFaktury = BezFaktury("pz_bez_faktury", 10);
+        /// <summary>PZ bez faktury zakupu (przyjęcia niezafakturowane; status 1 albo 4).</summary>
+        public static readonly ZrodloDanych PzBezFaktury = BezFaktury("pz_bez_faktury", 10, "1, 4");
 
         /// <summary>
         /// Stan i wartość magazynu na koniec każdego miesiąca okresu (pe.koniec; bieżący miesiąc — ostatni
@@ -366,7 +373,8 @@ LEFT JOIN (SELECT r.mr_TowId AS tw, SUM(ROUND(r.mr_Pozostalo * r.mr_Cena, 2)) AS
         /// tej samej serii (mr_SeriaId) sklasyfikowane jak w Drazenie.RuchyDostawy — sprzedaż (FS, RS, PA, FM),
         /// WZ bez faktury, RW, inne wydania, zwroty klientów (KFS, ZW, KFM; data sprzedaży, której dotyczą);
         /// rozchód w oknie {p:rozchod_od}..{p:rozchod_do} (data faktury/paragonu, bez niej — data wydania),
-        /// y.rozchod wg {p:wszystkie_wydania} i {p:odejmij_zwroty}; pozostało — dziś, na wszystkich magazynach.
+        /// y.rozchod wg {p:wszystkie_wydania} i {p:odejmij_zwroty} (raport bez tych przełączników — jak wyłączone);
+        /// pozostało — dziś, na wszystkich magazynach.
         /// </summary>
         public static readonly ZrodloDanych DostawyRozchod = JoinyTowaru(JoinyKontrahenta(
             new ZrodloDanych("dostawy_rozchod", @"
@@ -400,8 +408,8 @@ CROSS APPLY (SELECT ISNULL(SUM(CASE WHEN kl.rodzaj = 1 AND kl.w_oknie = 1 THEN r
                                       ELSE ISNULL(dh.dok_DataWyst, r.mr_Data) END AS data) kl0
              CROSS APPLY (SELECT kl0.rodzaj, kl0.data, CASE WHEN kl0.data >= {p:rozchod_od} AND kl0.data < DATEADD(day, 1, {p:rozchod_do}) THEN 1 ELSE 0 END AS w_oknie) kl
              WHERE r.mr_SeriaId = a.mr_Id) s
-CROSS APPLY (SELECT s.sprzedano + CASE WHEN {p:wszystkie_wydania} = 1 THEN s.wz + s.rw + s.inne ELSE 0 END
-                    - CASE WHEN {p:odejmij_zwroty} = 1 THEN s.zwroty ELSE 0 END AS rozchod) y")
+CROSS APPLY (SELECT s.sprzedano + CASE WHEN CONVERT(int, {p:wszystkie_wydania}) = 1 THEN s.wz + s.rw + s.inne ELSE 0 END
+                    - CASE WHEN CONVERT(int, {p:odejmij_zwroty}) = 1 THEN s.zwroty ELSE 0 END AS rozchod) y")
             .Daty("d.dok_DataWyst", "a.mr_Data")
             .Join("m", "LEFT JOIN dbo.sl_Magazyn m ON m.mag_Id = d.dok_MagId")
             .Join("kat", "LEFT JOIN dbo.sl_Kategoria kat ON kat.kat_Id = d.dok_KatId")
@@ -423,7 +431,7 @@ JOIN dbo.dok_Pozycja pa ON pa.ob_Id = a.mr_PozId
 JOIN dbo.dok__Dokument dp ON dp.dok_Id = pa.ob_DokMagId
 LEFT JOIN dbo.dok__Dokument dpf ON dpf.dok_Id = dp.dok_DoDokId AND dpf.dok_Typ = 1
 JOIN dbo.tw__Towar t ON t.tw_Id = r.mr_TowId
-CROSS APPLY (SELECT CASE WHEN r.mr_MagId IS NULL THEN 1 ELSE -1 END AS znak, r.mr_Ilosc / NULLIF(p.ob_IloscMag, 0) AS udzial,
+CROSS APPLY (SELECT CASE WHEN r.mr_MagId IS NULL THEN 1 ELSE -1 END AS znak, ROUND(r.mr_Ilosc / NULLIF(p.ob_IloscMag, 0), 8) AS udzial,
                     DATEDIFF(day, a.mr_Data, d.dok_DataWyst) AS wiek) z
 CROSS APPLY (SELECT " + RodzajPrzyjecia("dp", "dpf") + " AS rodzaj_prz, " + RodzajTransakcjiDostawy("dp", "dpf") + @" AS rov) x")
             .Daty("d.dok_DataWyst", "d.dok_DataMag")

@@ -87,6 +87,9 @@ namespace BI.Dane.Raporty.Definicje
             var netto = Szereg(baza.Tabela.Rows.Cast<DataRow>(), okres, "netto");
             var ilosc = Szereg(baza.Tabela.Rows.Cast<DataRow>(), okres, "ilosc");
             int n = netto.Length, wstecz = Wstecz(n, horyzont);
+            // Miesiące przed pierwszą sprzedażą nie są historią — nie ma ich w tabeli ani w średniej.
+            int p0 = 0;
+            while (p0 < n - wstecz && netto[p0] == 0 && ilosc[p0] == 0) p0++;
             var pNetto = Prognozuj(netto, okres.Od.Month, horyzont);
             var pIlosc = Prognozuj(ilosc, okres.Od.Month, horyzont);
             var wNetto = Prognozuj(netto.Take(n - wstecz).ToList(), okres.Od.Month, wstecz);
@@ -96,7 +99,7 @@ namespace BI.Dane.Raporty.Definicje
             t.Columns.Add("miesiac", typeof(DateTime)); t.Columns.Add("rodzaj", typeof(string));
             t.Columns.Add("netto", typeof(decimal)); t.Columns.Add("prognoza_netto", typeof(decimal));
             t.Columns.Add("ilosc", typeof(decimal)); t.Columns.Add("prognoza_il", typeof(decimal)); t.Columns.Add("blad_proc", typeof(decimal));
-            for (int i = 0; i < n; i++)
+            for (int i = p0; i < n; i++)
             {
                 var r = t.NewRow();
                 r["miesiac"] = okres.Od.AddMonths(i);
@@ -129,7 +132,7 @@ namespace BI.Dane.Raporty.Definicje
             wynik.KolumnyWymiarow = new List<KolumnaWyniku> { kolRodzaj, kolMiesiac };
             wynik.Kpi.Add(new Kpi { Id = "prognoza", Nazwa = "Prognoza netto (" + Miesiecy(horyzont) + ")", Wartosc = pNetto.Sum(), Format = EFormat.Kwota,
                 Poprzednia = netto.Skip(Math.Max(0, n - horyzont)).Sum(), OpisPorownania = "ostatnie " + Math.Min(n, horyzont) + " mies. historii" });
-            wynik.Kpi.Add(new Kpi { Id = "srednia", Nazwa = "Średnia miesięczna (historia)", Wartosc = n > 0 ? Math.Round(netto.Sum() / n, 2) : (decimal?)null, Format = EFormat.Kwota });
+            wynik.Kpi.Add(new Kpi { Id = "srednia", Nazwa = "Średnia miesięczna (historia)", Wartosc = n > p0 ? Math.Round(netto.Sum() / (n - p0), 2) : (decimal?)null, Format = EFormat.Kwota });
             wynik.Kpi.Add(new Kpi { Id = "blad", Nazwa = "Błąd prognozy wstecznej %", Wartosc = Blad(netto.Skip(n - wstecz).ToList(), wNetto), Format = EFormat.Procent, WzrostDobry = false,
                 Opis = "Σ |sprzedaż − prognoza| / Σ |sprzedaż| × 100 dla " + (wstecz == 1 ? "ostatniego miesiąca" : "ostatnich " + wstecz + " miesięcy") + " historii." });
             wynik.Kpi.Add(new Kpi { Id = "prognoza_il", Nazwa = "Prognoza ilości", Wartosc = pIlosc.Sum(), Format = EFormat.Ilosc });
@@ -224,38 +227,37 @@ namespace BI.Dane.Raporty.Definicje
 
         /// <summary>
         /// Prognoza <paramref name="h"/> kolejnych miesięcy szeregu <paramref name="y"/> (od najstarszego, pierwszy
-        /// miesiąc kalendarza <paramref name="miesiac1"/>): sezonowość miesięcy (średnia miesiąca / średnia, przy
-        /// co najmniej 12 miesiącach), trend liniowy na szeregu bez sezonowości (przy co najmniej 6), wynik ≥ 0.
+        /// miesiąc kalendarza <paramref name="miesiac1"/>; miesiące przed pierwszą sprzedażą pomijane): sezonowość
+        /// miesięcy (średnia miesiąca / średnia, przy co najmniej 12 miesiącach), trend liniowy na szeregu bez
+        /// sezonowości (przy co najmniej 6), wynik nie mniejszy niż 0.
         /// </summary>
-        internal static decimal[] Prognozuj(IList<decimal> y, int miesiac1, int h)
+        public static decimal[] Prognozuj(IList<decimal> y, int miesiac1, int h)
         {
             var f = new decimal[Math.Max(0, h)];
-            int n = y.Count;
+            int p = 0;
+            while (p < y.Count && y[p] == 0) p++;
+            int n = y.Count - p;
             if (n == 0 || h <= 0) return f;
-            double srednia = y.Average(v => (double)v);
+            // Miesiąc kalendarza (0–11) i-tego elementu szeregu liczonego od pierwszej sprzedaży.
+            Func<int, int> mies = i => (miesiac1 - 1 + p + i) % 12;
+            var x = y.Skip(p).Select(v => (double)v).ToList();
+            double srednia = x.Average();
             var sez = Enumerable.Repeat(1.0, 12).ToArray();
             if (n >= 12 && srednia != 0)
                 for (int m = 0; m < 12; m++)
-                {
-                    var wart = Enumerable.Range(0, n).Where(i => (miesiac1 - 1 + i) % 12 == m).Select(i => (double)y[i]).ToList();
-                    sez[m] = wart.Average() / srednia;
-                }
+                    sez[m] = Enumerable.Range(0, n).Where(i => mies(i) == m).Average(i => x[i]) / srednia;
             // Szereg bez sezonowości — miesiące o sezonowości 0 (nigdy nie sprzedawane) nie wchodzą do trendu.
-            var punkty = Enumerable.Range(0, n).Where(i => sez[(miesiac1 - 1 + i) % 12] > 0)
-                .Select(i => Tuple.Create((double)i, (double)y[i] / sez[(miesiac1 - 1 + i) % 12])).ToList();
-            double a = punkty.Count > 0 ? punkty.Average(p => p.Item2) : 0, b = 0;
+            var punkty = Enumerable.Range(0, n).Where(i => sez[mies(i)] > 0).Select(i => Tuple.Create((double)i, x[i] / sez[mies(i)])).ToList();
+            double a = punkty.Count > 0 ? punkty.Average(q => q.Item2) : 0, b = 0;
             if (punkty.Count >= 6)
             {
-                double sx = punkty.Average(p => p.Item1), sy = a;
-                double licz = punkty.Sum(p => (p.Item1 - sx) * (p.Item2 - sy)), mian = punkty.Sum(p => (p.Item1 - sx) * (p.Item1 - sx));
+                double sx = punkty.Average(q => q.Item1), sy = a;
+                double licz = punkty.Sum(q => (q.Item1 - sx) * (q.Item2 - sy)), mian = punkty.Sum(q => (q.Item1 - sx) * (q.Item1 - sx));
                 b = mian != 0 ? licz / mian : 0;
                 a = sy - b * sx;
             }
             for (int k = 0; k < h; k++)
-            {
-                int t = n + k;
-                f[k] = Math.Round((decimal)Math.Max(0, (a + b * t) * sez[(miesiac1 - 1 + t) % 12]), 2);
-            }
+                f[k] = Math.Round((decimal)Math.Max(0, (a + b * (n + k)) * sez[mies(n + k)]), 2);
             return f;
         }
 

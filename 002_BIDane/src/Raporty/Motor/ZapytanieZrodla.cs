@@ -97,8 +97,10 @@ namespace BI.Dane.Raporty.Motor
                 string id = m.Groups[1].Value;
                 if (!_parametry.ContainsKey(id))
                 {
-                    // Miara może czytać parametr, którego ten raport nie definiuje — wtedy NULL.
-                    var f = _def.Filtry.FirstOrDefault(x => x.Id == id);
+                    // Miara może czytać parametr, którego ten raport nie definiuje (próg marży w SPR-04) —
+                    // wtedy wartość domyślna parametru o tym Id z innego raportu katalogu, a bez niego NULL.
+                    var f = _def.Filtry.FirstOrDefault(x => x.Id == id)
+                        ?? KatalogRaportow.Wszystkie.SelectMany(d => d.Filtry).FirstOrDefault(x => x.Id == id && x.TylkoParametr);
                     _parametry[id] = f != null ? BudowniczyZapytania.WartoscParametru(f, _par, _ctx) : DBNull.Value;
                 }
                 return "@" + id;

@@ -1,0 +1,59 @@
+using System;
+using System.Data.SqlClient;
+using System.Threading;
+using BI.Dane;
+using Xunit;
+
+namespace BI.Testy
+{
+    /// <summary>Test połączenia, odczyt podmiotu i komunikaty błędów — przez zastępczy serwer SQL.</summary>
+    public class PolaczenieTesty
+    {
+        [Fact]
+        public void ListaPodmiotowBezBazSystemowychIInnychProgramow()
+        {
+            var lista = PolaczenieSubiekta.ListaPodmiotow(SerwerTestowy.Dane());
+            Assert.Equal(new[] { SerwerTestowy.Podmiot, SerwerTestowy.Podmiot2, SerwerTestowy.NiePodmiot }, lista);
+        }
+
+        [Fact]
+        public void InfoPodmiotuZWlasnejFirmyIWersji()
+        {
+            var info = PolaczenieSubiekta.PobierzInfoPodmiotu(SerwerTestowy.Dane());
+            Assert.Equal(("Demo Handel", "6792854123", "Kraków", "1.92 SP1", "1.92.1.5", false),
+                (info.NazwaSkrocona, info.NIP, info.Miejscowosc, info.WersjaGT, info.WersjaBazy, info.CzyPodmiotInsERT));
+            var ex = Assert.Throws<InvalidOperationException>(() => PolaczenieSubiekta.PobierzInfoPodmiotu(SerwerTestowy.Dane(SerwerTestowy.NiePodmiot)));
+            Assert.Contains("nie zawiera danych własnej firmy", ex.Message);
+        }
+
+        [Theory]
+        [InlineData("haslo", "Serwer SQL odrzucił logowanie użytkownika „bi”")]
+        [InlineData("baza", "Nie można otworzyć bazy „BI_Brak”")]
+        [InlineData("serwer", "Nie można nawiązać połączenia z serwerem SQL „127.0.0.1,1”")]
+        public void BladPolaczeniaOpisanyPoPolsku(string co, string poczatek)
+        {
+            var dane = SerwerTestowy.Dane(co == "baza" ? "BI_Brak" : SerwerTestowy.Podmiot);
+            if (co == "haslo") dane.Haslo = "zle";
+            if (co == "serwer") dane.Serwer = "127.0.0.1,1";
+            var ex = Assert.ThrowsAny<Exception>(() => PolaczenieSubiekta.PobierzInfoPodmiotu(dane));
+            Assert.StartsWith(poczatek, PolaczenieSubiekta.OpiszBlad(ex, dane));
+        }
+
+        private const string DlugieZapytanie =
+            "SELECT COUNT(*) FROM dbo.dok_Pozycja a CROSS JOIN dbo.dok_Pozycja b CROSS JOIN dbo.dok_Pozycja c";
+
+        [Fact]
+        public void PrzekroczonyLimitCzasuToBlad2()
+        {
+            var ex = Assert.Throws<SqlException>(() => BazaSubiekta.WykonajTabele(SerwerTestowy.Dane(), DlugieZapytanie, null, 1, CancellationToken.None));
+            Assert.Equal(-2, ex.Number);
+        }
+
+        [Fact]
+        public void AnulowanieKonczyZapytanie()
+        {
+            using (var zrodlo = new CancellationTokenSource(500))
+                Assert.ThrowsAny<OperationCanceledException>(() => BazaSubiekta.WykonajTabele(SerwerTestowy.Dane(), DlugieZapytanie, null, 60, zrodlo.Token));
+        }
+    }
+}

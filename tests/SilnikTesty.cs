@@ -1,0 +1,173 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using BI.Dane;
+using BI.Dane.Raporty;
+using Xunit;
+
+namespace BI.Testy
+{
+    /// <summary>Reguły silnika raportów, każda na raporcie katalogu liczonym na firmie przykładowej serwera zastępczego.</summary>
+    public class SilnikTesty
+    {
+        private static readonly KontekstRaportu Ctx = new KontekstRaportu(SerwerTestowy.Dane(SerwerTestowy.Demo), 120) { Dzis = SerwerTestowy.Dzis };
+
+        private static WynikRaportu Raport(string id, Action<ParametryRaportu> zmien = null, DateTime? od = null, DateTime? @do = null)
+        {
+            var p = new ParametryRaportu { Preset = EPresetOkresu.Wlasny, OkresOd = od ?? new DateTime(2026, 1, 1), OkresDo = @do ?? SerwerTestowy.Dzis };
+            zmien?.Invoke(p);
+            return SilnikRaportow.Wykonaj(KatalogRaportow.Znajdz(id), p, Ctx, CancellationToken.None);
+        }
+
+        private static decimal D(object v) => v is DBNull ? 0m : Convert.ToDecimal(v, CultureInfo.InvariantCulture);
+        private static decimal Kafel(WynikRaportu w, string id) => w.Kpi.First(k => k.Id == id).Wartosc.Value;
+        private static decimal Suma(WynikRaportu w, string kol) => w.Tabela.Rows.Cast<DataRow>().Sum(r => D(r[kol]));
+
+        [Fact]
+        public void JoinTylkoDlaUzytychWymiarow()
+        {
+            var joiny = KatalogRaportow.Znajdz("SPR-01").Zrodlo.Joiny.ToDictionary(j => j.Key, j => j.Value);
+            var poMiesiacu = Raport("SPR-01", p => p.Wymiary = new List<string> { "miesiac" });
+            var poWojewodztwie = Raport("SPR-01", p => p.Wymiary = new List<string> { "wojewodztwo" });
+            Assert.DoesNotContain(joiny["woj"], poMiesiacu.Sql);
+            Assert.DoesNotContain(joiny["ak"], poMiesiacu.Sql);
+            Assert.Contains(joiny["woj"], poWojewodztwie.Sql);
+            Assert.True(poWojewodztwie.Sql.IndexOf(joiny["ak"], StringComparison.Ordinal) < poWojewodztwie.Sql.IndexOf(joiny["woj"], StringComparison.Ordinal));
+            Assert.DoesNotContain(joiny["gk"], poWojewodztwie.Sql);
+            Assert.Equal(Suma(poMiesiacu, "netto"), Suma(poWojewodztwie, "netto"));
+        }
+
+        [Fact]
+        public void FiltryIOkresJakoParametry()
+        {
+            // Lista: wybrany magazyn = jego wiersz w podziale na magazyny.
+            var mag = Raport("SPR-01", p => p.Filtr("magazyn").Wybrane = new List<string> { "2" });
+            var wgMag = Raport("SPR-03", p => p.Wymiary = new List<string> { "magazyn" });
+            Assert.Equal(wgMag.Tabela.Rows.Cast<DataRow>().Where(r => D(r["magazyn_k"]) == 2).Sum(r => D(r["netto"])), Kafel(mag, "netto"));
+            Assert.Contains("@od", mag.Sql);
+            Assert.DoesNotContain("2026", mag.Sql);
+
+            // Tekst: fragment dopasowany dosłownie — % i apostrof nie są znakami SQL.
+            Assert.True(Kafel(Raport("SPR-01", p => p.Filtr("kontrahent_txt").Tekst = "Dom i Ogród"), "netto") > 0);
+            Assert.Null(Raport("SPR-01", p => p.Filtr("kontrahent_txt").Tekst = "Dom%Ogród").Kpi.First(k => k.Id == "netto").Wartosc);
+            var apostrof = Raport("SPR-01", p => p.Filtr("kontrahent_txt").Tekst = "Ogród' OR 'a' = 'a");
+            Assert.Null(apostrof.Kpi.First(k => k.Id == "netto").Wartosc);
+            Assert.DoesNotContain("OR 'a'", apostrof.Sql);
+
+            // Przełącznik i parametr {p:id} (bufor w punkcie zamówienia).
+            var nierozliczone = Raport("SPR-12", p => p.Filtr("nierozliczone").Tekst = "1");
+            Assert.All(nierozliczone.Tabela.Rows.Cast<DataRow>(), r => Assert.NotEqual(0m, D(r["do_zaplaty"])));
+            Assert.True(nierozliczone.Tabela.Rows.Count < Raport("SPR-12").Tabela.Rows.Count);
+            var bufor0 = Raport("TOW-07", p => p.Filtr("bufor").Tekst = "0");
+            Assert.Contains("@bufor", bufor0.Sql);
+            Assert.True(Kafel(bufor0, "do_zamowienia") < Kafel(Raport("TOW-07"), "do_zamowienia"));
+        }
+
+        [Fact]
+        public void BezKorekt()
+        {
+            Action<ParametryRaportu> miary = p => p.Miary = new List<string> { "netto", "korekty_wart" };
+            var z = Raport("SPR-04", miary);
+            var bez = Raport("SPR-04", p => { miary(p); p.ZKorektami = false; });
+            Assert.Contains(KatalogRaportow.Znajdz("SPR-04").Zrodlo.SqlBezKorekt, bez.Sql);
+            decimal korekty = D(z.Tabela.Rows[0]["korekty_wart"]);
+            Assert.True(korekty < 0);
+            Assert.Equal(Kafel(z, "netto") - korekty, Kafel(bez, "netto"));
+            Assert.Equal(0m, D(bez.Tabela.Rows[0]["korekty_wart"]));
+        }
+
+        [Fact]
+        public void SumyWgRodzajuSumowania()
+        {
+            var w = Raport("SPR-01", p => p.Wymiary = new List<string> { "magazyn" });
+            Assert.Equal(Suma(w, "netto"), Kafel(w, "netto"));
+            var proc = w.Kolumna("marza_proc");
+            Assert.Equal((ESumowanie.Przelicz, "marza", "netto"), (proc.Sumowanie, proc.LicznikId, proc.MianownikId));
+            Assert.Equal(Math.Round(Suma(w, "marza") / Suma(w, "netto") * 100, 6), Math.Round(Kafel(w, "marza_proc"), 6));
+            // Liczba różnych dokumentów nie sumuje się po wierszach — kafel z zapytania całości.
+            Assert.Equal(ESumowanie.Brak, w.Kolumna("dokumenty").Sumowanie);
+            Assert.True(Kafel(w, "dokumenty") <= Suma(w, "dokumenty"));
+
+            var mag02 = Raport("MAG-02", p => p.Wymiary = new List<string> { "kontrahent" }, new DateTime(2025, 6, 1));
+            Assert.Equal(mag02.Tabela.Rows.Cast<DataRow>().Max(r => D(r["najstarszy"])), Kafel(mag02, "najstarszy"));
+            // Składnik sumy przeliczanej jest liczony, choć nie jest pokazywany.
+            var tow07 = Raport("TOW-07");
+            Assert.True(tow07.Kolumna("dostepne_i_zd").Ukryta);
+            Assert.Equal("dostepne_i_zd", tow07.Kolumna("dni_do_wyczerpania").LicznikId);
+        }
+
+        [Fact]
+        public void OkresyWKolumnach()
+        {
+            var w = Raport("SPR-03", p => { p.Wymiary = new List<string> { "magazyn" }; p.Przestawna = EGranulacja.Miesiac; });
+            var okresy = w.Kolumny.Where(k => k.Nazwa.StartsWith("netto_", StringComparison.Ordinal)).ToList();
+            Assert.Equal(new[] { "2026-01", "2026-02", "2026-03", "2026-04", "2026-05", "2026-06" }, okresy.Select(k => k.Naglowek));
+            foreach (DataRow r in w.Tabela.Rows)
+                Assert.Equal(D(r["netto"]), okresy.Sum(k => D(r[k.Nazwa])));
+        }
+
+        [Fact]
+        public void UdzialIAbc()
+        {
+            var w = Raport("KH-01", p => p.Wymiary = new List<string> { "kontrahent" });
+            var netto = w.Tabela.Rows.Cast<DataRow>().Select(r => D(r["netto"])).ToList();
+            Assert.Equal(netto.OrderByDescending(x => x), netto);
+            Assert.Equal(100m, Math.Round(Suma(w, "udzial"), 6));
+            decimal przed = 0;
+            foreach (DataRow r in w.Tabela.Rows)
+            {
+                Assert.Equal(przed < 80 ? "A" : przed < 95 ? "B" : "C", r["abc"]);
+                przed += D(r["udzial"]);
+                Assert.Equal(przed, D(r["skum"]));
+            }
+            Assert.Contains("B", w.Tabela.Rows.Cast<DataRow>().Select(r => r["abc"]));
+        }
+
+        [Fact]
+        public void KafleZPorownaniem()
+        {
+            var czerwiec = Raport("SPR-06", p => p.Porownanie = EPorownanie.Okres, new DateTime(2026, 6, 1));
+            var maj = Raport("SPR-06", null, new DateTime(2026, 5, 12), new DateTime(2026, 5, 31));
+            Assert.Equal(new DateTime(2026, 5, 12), czerwiec.OkresPorownania.Od);
+            Assert.Equal(Kafel(maj, "netto"), czerwiec.Kpi.First(k => k.Id == "netto").Poprzednia);
+            Assert.False(czerwiec.Kpi.First(k => k.Id == "rabat").WzrostDobry);
+            Assert.True(czerwiec.Kpi.First(k => k.Id == "netto").WzrostDobry);
+
+            // Rok wcześniej próbka nie ma dokumentów.
+            var pusty = Raport("SPR-06", p => p.Porownanie = EPorownanie.Roczne, new DateTime(2025, 6, 1), new DateTime(2025, 6, 30));
+            Assert.All(pusty.Kpi, k => { Assert.True(k.PorownanieBezDanych); Assert.Null(k.Poprzednia); });
+        }
+
+        [Fact]
+        public void RejestrUcinaWierszeZOstrzezeniem()
+        {
+            var w = Raport("SPR-12", p => p.LimitWierszy = 5);
+            Assert.Equal(5, w.Tabela.Rows.Count);
+            Assert.Single(w.Ostrzezenia);
+            Assert.Empty(Raport("SPR-12").Ostrzezenia);
+        }
+
+        [Fact]
+        public void WymagaJednegoZFiltrow()
+        {
+            var bez = Raport("ZAK-06");
+            Assert.Equal(KatalogRaportow.Znajdz("ZAK-06").KomunikatWymagania, bez.KomunikatPusto);
+            Assert.Null(bez.Sql);
+            var zTowarem = Raport("ZAK-06", p => p.Filtr("grupatw").Wybrane = new List<string> { "1" });
+            Assert.Null(zTowarem.KomunikatPusto);
+            Assert.NotNull(zTowarem.Sql);
+        }
+
+        [Fact]
+        public async Task AnulowanieToOperationCanceled()
+        {
+            var p = new ParametryRaportu { Preset = EPresetOkresu.Wlasny, OkresOd = new DateTime(2026, 1, 1), OkresDo = SerwerTestowy.Dzis };
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+                SilnikRaportow.WykonajAsync(KatalogRaportow.Znajdz("SPR-01"), p, Ctx, new CancellationToken(true)));
+        }
+    }
+}
