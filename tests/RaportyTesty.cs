@@ -63,6 +63,8 @@ namespace BI.Testy
 
         private static decimal Dec(object v) => v is DBNull || v == null ? 0m : Convert.ToDecimal(v, CultureInfo.InvariantCulture);
 
+        private static decimal Kafel(WynikRaportu w, string id) => w.Kpi.Single(k => k.Id == id).Wartosc ?? 0m;
+
         /// <summary>Kafel miary, a gdy miara nie jest kaflem — suma jej kolumny.</summary>
         private static decimal Suma(WynikRaportu w, string id) =>
             w.Kpi.FirstOrDefault(k => k.Id == id)?.Wartosc ?? w.Tabela.Rows.Cast<DataRow>().Sum(r => Dec(r[id]));
@@ -213,8 +215,6 @@ namespace BI.Testy
             Rowne(Sql("PUL-01", "SELECT SUM(p.ob_WartNetto * " + Zn + ")" + Sprz.Replace("@od", "@dzis").Replace("@do", "DATEADD(day, 1, @dzis)")), Kafel(w, "netto_dzis"));
             Assert.Equal(10, w.Tabela.Rows.Count);
         }
-
-        private static decimal Kafel(WynikRaportu w, string id) => w.Kpi.Single(k => k.Id == id).Wartosc ?? 0m;
 
         [Fact]
         public void PrognozaZHistoriiIZapotrzebowanie()

@@ -1,11 +1,9 @@
 // Dane połączenia testów z zastępczym serwerem SQL (stubs/SqlServer): adres, konto z ustawienia.env,
-// bazy przykładowe i stały „dziś”, wokół którego zbudowano dane. Gdy serwer nie słucha — uruchamia start.sh.
+// bazy przykładowe i stały „dziś”, wokół którego zbudowano dane (serwer uruchamia stubs/SqlServer/start.sh).
 
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using BI.Dane;
 
 namespace BI.Testy
@@ -25,12 +23,9 @@ namespace BI.Testy
 
         private static readonly string Katalog = Path.Combine(KatalogRepozytorium(), "stubs", "SqlServer");
         private static readonly int Port = int.TryParse(Environment.GetEnvironmentVariable("BI_SQL_PORT"), out var p) ? p : int.Parse(Ustawienie("BI_SQL_PORT"));
-        private static readonly object Zamek = new object();
-        private static bool uruchomiony;
 
         public static DanePolaczenia Dane(string baza = Podmiot)
         {
-            Uruchom();
             return new DanePolaczenia
             {
                 Serwer = "127.0.0.1," + Port,
@@ -39,23 +34,6 @@ namespace BI.Testy
                 Haslo = Ustawienie("BI_SQL_HASLO"),
                 Baza = baza
             };
-        }
-
-        private static void Uruchom()
-        {
-            lock (Zamek)
-            {
-                if (uruchomiony || Slucha()) { uruchomiony = true; return; }
-                using (var proces = Process.Start(new ProcessStartInfo("bash", "\"" + Path.Combine(Katalog, "start.sh") + "\"") { UseShellExecute = false }))
-                    proces.WaitForExit();
-                uruchomiony = true;
-            }
-        }
-
-        private static bool Slucha()
-        {
-            try { using (var k = new TcpClient()) { k.Connect("127.0.0.1", Port); return true; } }
-            catch (SocketException) { return false; }
         }
 
         private static string Ustawienie(string nazwa)

@@ -83,6 +83,7 @@ namespace SqlServerZastepczy
         {
             lock (zamek)
             {
+                Dziennik.Pisz("ATTENTION" + (biezacy != null ? " — przerywam" : ""));
                 if (biezacy != null) { przerwane = true; biezacy.Anuluj(); return; }
                 var p = new PisarzTds(); p.Done(0xFD, 0x20, 0, 0); Wyslij(p);
             }

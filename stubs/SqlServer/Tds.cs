@@ -222,15 +222,6 @@ namespace SqlServerZastepczy
                               : typ == 0x6F ? ETypParametru.DataCzas : ETypParametru.Guid;
                         break;
                     }
-                case 0x30: case 0x34: case 0x38: case 0x7F: case 0x32: case 0x3B: case 0x3E: case 0x3C: case 0x7A: case 0x3D: case 0x3A:
-                    {
-                        int dl = typ switch { 0x30 => 1, 0x32 => 1, 0x34 => 2, 0x38 => 4, 0x3B => 4, 0x7A => 4, 0x3A => 4, _ => 8 };
-                        byte zm = typ switch { 0x30 or 0x34 or 0x38 or 0x7F => 0x26, 0x32 => 0x68, 0x3B or 0x3E => 0x6D, 0x3C or 0x7A => 0x6E, _ => 0x6F };
-                        v = Stala(zm, Bajty(dl));
-                        p.Typ = zm == 0x26 ? (dl == 8 ? ETypParametru.Int8 : ETypParametru.Int4) : zm == 0x68 ? ETypParametru.Bit
-                              : zm == 0x6D ? ETypParametru.Float : zm == 0x6E ? ETypParametru.Decimal : ETypParametru.DataCzas;
-                        break;
-                    }
                 case 0x6A: case 0x6C:
                     {
                         B(); B(); int skala = B();

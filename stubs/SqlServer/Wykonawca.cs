@@ -93,7 +93,7 @@ namespace SqlServerZastepczy
         {
             await using var pol = new NpgsqlConnection(ustawienia.PolaczeniePg(baza));
             await pol.OpenAsync();
-            polecenie = new NpgsqlCommand(przep.Sql, pol);
+            polecenie = new NpgsqlCommand(przep.Sql, pol) { CommandTimeout = 0 };   // limit czasu pilnuje klient (ATTENTION)
             foreach (var nazwa in przep.Parametry)
             {
                 var p = parametry.First(x => x.Nazwa.ToLowerInvariant() == nazwa);
