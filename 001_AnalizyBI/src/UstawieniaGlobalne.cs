@@ -168,9 +168,9 @@ namespace AnalizyBI
                 }
                 else
                 {
-                    Demo = false;
-                    PowodDemo = EPowodDemo.Licencjonowany;
-                    AllInclusive = stan.AllIn != null && stan.AllIn.Wazna;
+                    // Podpisu klucza nie da się tu sprawdzić (brak klucza producenta), więc sama odpowiedź
+                    // serwera nie zdejmuje demo — inaczej zdjąłby je każdy serwer wpisany w ustawieniach.
+                    PowodDemo = EPowodDemo.BlednyKlucz;
                 }
                 return stan;
             }
