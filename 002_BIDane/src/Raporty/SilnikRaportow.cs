@@ -176,8 +176,9 @@ namespace BI.Dane.Raporty
                 }
                 else if (wym.SqlEtykieta == null || wym.SqlEtykieta == wym.SqlKlucz)
                 {
-                    // Klucz jest etykietą: pusty klucz pokazuje się jako „(brak)” (drążenie rozpoznaje go jako NULL).
-                    lista.Add(wym.SqlEtykieta == null ? klucz + " AS " + wym.Id : "MAX(ISNULL(" + klucz + ", '(brak)')) AS " + wym.Id);
+                    // Klucz jest etykietą: pusty klucz pokazuje się jako „(brak)” (drążenie rozpoznaje go jako NULL);
+                    // COALESCE, bo ISNULL przycina „(brak)” do typu klucza (char(3) waluty → „(br”).
+                    lista.Add(wym.SqlEtykieta == null ? klucz + " AS " + wym.Id : "MAX(COALESCE(" + klucz + ", '(brak)')) AS " + wym.Id);
                     if (wym.SqlEtykieta != null) kol.KolumnaKlucza = wym.Id;
                 }
                 else

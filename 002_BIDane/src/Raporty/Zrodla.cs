@@ -235,7 +235,7 @@ CROSS APPLY (SELECT qs.tw, qs.il_zam, qs.il_real, qs.w_zam, qs.w_real, rd.nr AS 
                    WHERE dr.dok_DoDokId = d.dok_Id AND dr.dok_Status = 1 AND ((d.dok_Typ = 16 AND dr.dok_Typ IN (2, 21)) OR (d.dok_Typ = 15 AND dr.dok_Typ = 1))) q
              GROUP BY q.tw) qs) x
 JOIN dbo.tw__Towar t ON t.tw_Id = x.tw AND d.dok_Typ IN (15, 16) AND rd.n > 0
-CROSS APPLY (SELECT ROUND(x.w_zam / NULLIF(x.il_zam, 0), 6) AS cena_zam, ROUND(x.w_real / NULLIF(x.il_real, 0), 6) AS cena_real) ce
+CROSS APPLY (SELECT ROUND(x.w_zam * 1.0 / NULLIF(x.il_zam, 0), 6) AS cena_zam, ROUND(x.w_real * 1.0 / NULLIF(x.il_real, 0), 6) AS cena_real) ce
 CROSS APPLY (SELECT CASE WHEN x.il_zam > 0 THEN x.w_real - x.il_real * ce.cena_zam ELSE x.w_real END AS roznica_wart,
                     (ce.cena_real - ce.cena_zam) / NULLIF(ce.cena_zam, 0) * 100 AS roznica_proc) ro
 CROSS APPLY (SELECT CASE WHEN x.il_real = 0 THEN 4 WHEN x.il_zam = 0 THEN 5
@@ -431,7 +431,7 @@ JOIN dbo.dok_Pozycja pa ON pa.ob_Id = a.mr_PozId
 JOIN dbo.dok__Dokument dp ON dp.dok_Id = pa.ob_DokMagId
 LEFT JOIN dbo.dok__Dokument dpf ON dpf.dok_Id = dp.dok_DoDokId AND dpf.dok_Typ = 1
 JOIN dbo.tw__Towar t ON t.tw_Id = r.mr_TowId
-CROSS APPLY (SELECT CASE WHEN r.mr_MagId IS NULL THEN 1 ELSE -1 END AS znak, ROUND(r.mr_Ilosc / NULLIF(p.ob_IloscMag, 0), 8) AS udzial,
+CROSS APPLY (SELECT CASE WHEN r.mr_MagId IS NULL THEN 1 ELSE -1 END AS znak, ROUND(r.mr_Ilosc * 1.0 / NULLIF(p.ob_IloscMag, 0), 8) AS udzial,
                     DATEDIFF(day, a.mr_Data, d.dok_DataWyst) AS wiek) z
 CROSS APPLY (SELECT " + RodzajPrzyjecia("dp", "dpf") + " AS rodzaj_prz, " + RodzajTransakcjiDostawy("dp", "dpf") + @" AS rov) x")
             .Daty("d.dok_DataWyst", "d.dok_DataMag")
@@ -532,7 +532,7 @@ OUTER APPLY (SELECT TOP 1 p2.ob_CenaNetto AS cena_poprz FROM dbo.dok_Pozycja p2 
              WHERE p2.ob_TowId = p.ob_TowId AND d2.dok_Status = 1 AND d2.dok_Typ = 1
                AND (d2.dok_DataWyst < d.dok_DataWyst OR (d2.dok_DataWyst = d.dok_DataWyst AND (d2.dok_Id < d.dok_Id OR (d2.dok_Id = d.dok_Id AND p2.ob_Id < p.ob_Id))))
              ORDER BY d2.dok_DataWyst DESC, d2.dok_Id DESC, p2.ob_Id DESC) pp
-CROSS APPLY (SELECT 1 AS znak, (p.ob_CenaNetto - pp.cena_poprz) / NULLIF(pp.cena_poprz, 0) * 100 AS zmiana_proc) z
+CROSS APPLY (SELECT 1 AS znak, (p.ob_CenaNetto - pp.cena_poprz) * 1.0 / NULLIF(pp.cena_poprz, 0) * 100 AS zmiana_proc) z
 CROSS APPLY (SELECT CASE WHEN pp.cena_poprz IS NULL THEN 0
                          WHEN p.ob_CenaNetto = pp.cena_poprz OR ABS(p.ob_CenaNetto - pp.cena_poprz) * 100 <= ABS(pp.cena_poprz) * {p:tolerancja} THEN 3
                          WHEN p.ob_CenaNetto > pp.cena_poprz THEN 1 ELSE 2 END AS kierunek) zk")
