@@ -51,7 +51,8 @@ if [[ -n "$PID" ]] && kill -0 "$PID" 2>/dev/null && [[ "$(cat "$ROB/program.md5"
 else
     [[ -n "$PID" ]] && kill "$PID" 2>/dev/null && sleep 1 || true
     rm -f "$ROB/nasluch.pid"
-    (cd "$KAT" && BI_SQL_PID="$ROB/nasluch.pid" setsid nohup dotnet "$ROB/bin/SqlServerZastepczy.dll" >>"$ROB/nasluch.log" 2>&1 < /dev/null &)
+    # Przekierowanie całej podpowłoki: nic nie trzyma otwartego wyjścia wołającego (np. potoku CI).
+    (cd "$KAT" && BI_SQL_PID="$ROB/nasluch.pid" exec setsid nohup dotnet "$ROB/bin/SqlServerZastepczy.dll") >>"$ROB/nasluch.log" 2>&1 < /dev/null &
     echo "$PROGRAM|$BI_SQL_PORT" > "$ROB/program.md5"
 fi
 for i in $(seq 1 60); do
