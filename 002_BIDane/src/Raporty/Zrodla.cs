@@ -114,13 +114,18 @@ namespace BI.Dane.Raporty
                 .Join("zpo", "LEFT JOIN dbo.sl_CrmZrodloPozyskania zpo ON zpo.zpo_Id = k.kh_IdPozyskany", k);
         }
 
-        /// <summary>Joiny nagłówka dokumentu d: magazyn, kategoria, operator, nazwy poziomów cen.</summary>
-        private static ZrodloDanych JoinyDokumentu(ZrodloDanych z)
+        /// <summary>Joiny nagłówka dokumentu d: magazyn, kategoria, operator.</summary>
+        private static ZrodloDanych JoinyNaglowka(ZrodloDanych z)
         {
             return z.Join("m", "LEFT JOIN dbo.sl_Magazyn m ON m.mag_Id = d.dok_MagId")
                 .Join("kat", "LEFT JOIN dbo.sl_Kategoria kat ON kat.kat_Id = d.dok_KatId")
-                .Join("u", "LEFT JOIN dbo.pd_Uzytkownik u ON u.uz_Id = d.dok_PersonelId")
-                .Join("twp", NazwyPoziomowCen);
+                .Join("u", "LEFT JOIN dbo.pd_Uzytkownik u ON u.uz_Id = d.dok_PersonelId");
+        }
+
+        /// <summary>Joiny nagłówka dokumentu d (<see cref="JoinyNaglowka"/>) i nazwy poziomów cen.</summary>
+        private static ZrodloDanych JoinyDokumentu(ZrodloDanych z)
+        {
+            return JoinyNaglowka(z).Join("twp", NazwyPoziomowCen);
         }
 
         /// <summary>Joiny kartoteki towaru t: grupa, cecha, producent, dostawca, VAT, kategoria, cennik (c).</summary>
@@ -222,7 +227,7 @@ CROSS APPLY (SELECT 1 AS znak WHERE d.dok_Typ IN (15, 16)) z")
         /// ilość i wartość zamówiona (x.il_zam, x.w_zam) wobec pozycji tych dokumentów (x.il_real, x.w_real),
         /// średnie ceny (ce), różnica (ro) i jej rodzaj (rz, z tolerancją {p:tolerancja} w % ceny z zamówienia).
         /// </summary>
-        public static readonly ZrodloDanych ZamowieniaRealizacja = JoinyTowaru(JoinyKontrahenta(
+        public static readonly ZrodloDanych ZamowieniaRealizacja = JoinyTowaru(JoinyKontrahenta(JoinyNaglowka(
             new ZrodloDanych("zam_realizacja", @"
 FROM dbo.dok__Dokument d
 CROSS APPLY (SELECT COUNT(*) AS n, MIN(dr.dok_DataWyst) AS pierwsza, MIN(dr.dok_NrPelny) AS nr FROM dbo.dok__Dokument dr
@@ -242,10 +247,7 @@ CROSS APPLY (SELECT CASE WHEN x.il_real = 0 THEN 4 WHEN x.il_zam = 0 THEN 5
                          WHEN ABS(ce.cena_real - ce.cena_zam) >= 0.005 AND ABS(ce.cena_real - ce.cena_zam) * 100 > ABS(ce.cena_zam) * {p:tolerancja}
                               THEN CASE WHEN ce.cena_real > ce.cena_zam THEN 2 ELSE 3 END
                          WHEN x.il_real <> x.il_zam THEN 6 ELSE 1 END AS rodzaj) rz")
-            .Daty("d.dok_DataWyst", "d.dok_DataMag")
-            .Join("m", "LEFT JOIN dbo.sl_Magazyn m ON m.mag_Id = d.dok_MagId")
-            .Join("kat", "LEFT JOIN dbo.sl_Kategoria kat ON kat.kat_Id = d.dok_KatId")
-            .Join("u", "LEFT JOIN dbo.pd_Uzytkownik u ON u.uz_Id = d.dok_PersonelId"), "d.dok_PlatnikId"));
+            .Daty("d.dok_DataWyst", "d.dok_DataMag")), "d.dok_PlatnikId"));
 
         // ------------------------------------------------------------------ magazyn
 
@@ -376,7 +378,7 @@ LEFT JOIN (SELECT r.mr_TowId AS tw, SUM(ROUND(r.mr_Pozostalo * r.mr_Cena, 2)) AS
         /// y.rozchod wg {p:wszystkie_wydania} i {p:odejmij_zwroty} (raport bez tych przełączników — jak wyłączone);
         /// pozostało — dziś, na wszystkich magazynach.
         /// </summary>
-        public static readonly ZrodloDanych DostawyRozchod = JoinyTowaru(JoinyKontrahenta(
+        public static readonly ZrodloDanych DostawyRozchod = JoinyTowaru(JoinyKontrahenta(JoinyNaglowka(
             new ZrodloDanych("dostawy_rozchod", @"
 FROM dbo.dok_MagRuch a
 JOIN dbo.dok_Pozycja pa ON pa.ob_Id = a.mr_PozId AND a.mr_DoId IS NULL
@@ -410,10 +412,7 @@ CROSS APPLY (SELECT ISNULL(SUM(CASE WHEN kl.rodzaj = 1 AND kl.w_oknie = 1 THEN r
              WHERE r.mr_SeriaId = a.mr_Id) s
 CROSS APPLY (SELECT s.sprzedano + CASE WHEN CONVERT(int, {p:wszystkie_wydania}) = 1 THEN s.wz + s.rw + s.inne ELSE 0 END
                     - CASE WHEN CONVERT(int, {p:odejmij_zwroty}) = 1 THEN s.zwroty ELSE 0 END AS rozchod) y")
-            .Daty("d.dok_DataWyst", "a.mr_Data")
-            .Join("m", "LEFT JOIN dbo.sl_Magazyn m ON m.mag_Id = d.dok_MagId")
-            .Join("kat", "LEFT JOIN dbo.sl_Kategoria kat ON kat.kat_Id = d.dok_KatId")
-            .Join("u", "LEFT JOIN dbo.pd_Uzytkownik u ON u.uz_Id = d.dok_PersonelId"), "d.dok_PlatnikId"));
+            .Daty("d.dok_DataWyst", "a.mr_Data")), "d.dok_PlatnikId"));
 
         /// <summary>
         /// Sprzedaż z dostaw: wydania r z pozycji faktur i paragonów (z.znak = 1) i zwroty klientów na stan
@@ -523,7 +522,7 @@ LEFT JOIN (SELECT d.dok_PlatnikId AS kh, SUM(p.ob_WartNetto * z.znak) AS netto, 
         /// dostawcy, także sprzed okresu (pp.cena_poprz); z.zmiana_proc = zmiana ceny w %; zk.kierunek:
         /// 0 pierwszy zakup, 1 podwyżka, 2 obniżka, 3 bez zmian (zmiana do {p:tolerancja} % włącznie).
         /// </summary>
-        public static readonly ZrodloDanych ZakupCeny = JoinyTowaru(JoinyKontrahenta(
+        public static readonly ZrodloDanych ZakupCeny = JoinyTowaru(JoinyKontrahenta(JoinyNaglowka(
             new ZrodloDanych("zakup_ceny", @"
 FROM dbo.dok__Dokument d
 JOIN dbo.dok_Pozycja p ON p.ob_DokHanId = d.dok_Id AND d.dok_Status = 1 AND d.dok_Typ = 1
@@ -536,10 +535,7 @@ CROSS APPLY (SELECT 1 AS znak, (p.ob_CenaNetto - pp.cena_poprz) * 1.0 / NULLIF(p
 CROSS APPLY (SELECT CASE WHEN pp.cena_poprz IS NULL THEN 0
                          WHEN p.ob_CenaNetto = pp.cena_poprz OR ABS(p.ob_CenaNetto - pp.cena_poprz) * 100 <= ABS(pp.cena_poprz) * {p:tolerancja} THEN 3
                          WHEN p.ob_CenaNetto > pp.cena_poprz THEN 1 ELSE 2 END AS kierunek) zk")
-            .Daty("d.dok_DataWyst", "ISNULL(d.dok_DataOtrzym, d.dok_DataMag)")
-            .Join("m", "LEFT JOIN dbo.sl_Magazyn m ON m.mag_Id = d.dok_MagId")
-            .Join("kat", "LEFT JOIN dbo.sl_Kategoria kat ON kat.kat_Id = d.dok_KatId")
-            .Join("u", "LEFT JOIN dbo.pd_Uzytkownik u ON u.uz_Id = d.dok_PersonelId"), "d.dok_PlatnikId"));
+            .Daty("d.dok_DataWyst", "ISNULL(d.dok_DataOtrzym, d.dok_DataMag)")), "d.dok_PlatnikId"));
 
         /// <summary>
         /// Zwroty od klientów: pozycje KFS, KFM i ZW zmniejszające ilość (korekty samej ceny nie wchodzą);

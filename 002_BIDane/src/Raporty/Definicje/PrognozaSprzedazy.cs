@@ -270,11 +270,7 @@ namespace BI.Dane.Raporty.Definicje
         }
 
         /// <summary>„1 miesiąc”, „3 miesiące”, „5 miesięcy”.</summary>
-        private static string Miesiecy(int n)
-        {
-            int m10 = n % 10, m100 = n % 100;
-            return n + (n == 1 ? " miesiąc" : m10 >= 2 && m10 <= 4 && (m100 < 12 || m100 > 14) ? " miesiące" : " miesięcy");
-        }
+        private static string Miesiecy(int n) => Pulpit.Licz(n, "miesiąc", "miesiące", "miesięcy");
 
         private static decimal Dec(object o) => o == null || o is DBNull ? 0m : Convert.ToDecimal(o, CultureInfo.InvariantCulture);
     }
