@@ -6,6 +6,7 @@ using System.Threading;
 using BI.Dane;
 using BI.Dane.Raporty;
 using Xunit;
+using static BI.Testy.SerwerTestowy;
 
 namespace BI.Testy
 {
@@ -15,17 +16,12 @@ namespace BI.Testy
     /// </summary>
     public class PulpitTesty
     {
-        private static KontekstRaportu Ctx(string baza = SerwerTestowy.Demo) =>
-            new KontekstRaportu(SerwerTestowy.Dane(baza), 120) { Dzis = SerwerTestowy.Dzis };
-
         private static WynikKafla Licz(string id, KontekstRaportu ctx) =>
             Pulpit.Kafle.Single(k => k.Id == id).Licz(ctx, CancellationToken.None);
 
         /// <summary>Raport otwarty z kafla lub alertu: definicja z katalogu i klon parametrów (jak PulpitView.OtworzRaport).</summary>
         private static WynikRaportu Otworz(string raportId, ParametryRaportu par, KontekstRaportu ctx) =>
             SilnikRaportow.Wykonaj(KatalogRaportow.Znajdz(raportId), par?.Klon() ?? new ParametryRaportu(), ctx, CancellationToken.None);
-
-        private static decimal Dec(object o) => o is DBNull ? 0m : Convert.ToDecimal(o);
 
         [Theory]
         [InlineData("naleznosci", "FIN-01", "po_terminie", "SELECT SUM(nzf_Wartosc) FROM dbo.nz__Finanse WHERE nzf_Typ = 39 AND nzf_TypObiektu = 1 AND nzf_WartoscWaluta > 0 AND ISNULL(nzf_Status, 1) <> 2 AND nzf_TerminPlatnosci < @dzis")]
@@ -35,14 +31,14 @@ namespace BI.Testy
         [InlineData("wz", "MAG-02", "dokumenty", "SELECT COUNT(*) FROM dbo.dok__Dokument d WHERE d.dok_Typ = 11 AND d.dok_Podtyp = 0 AND d.dok_Status = 1 AND d.dok_DoDokId IS NULL AND d.dok_DataWyst >= @od AND d.dok_DataWyst < @do AND NOT EXISTS (SELECT 1 FROM dbo.dok_Pozycja p WHERE p.ob_DokMagId = d.dok_Id AND p.ob_DokHanId IS NOT NULL)")]
         public void WskaznikiKaflaToKafleRaportu(string kafel, string raport, string miara, string sql)
         {
-            var ctx = Ctx();
+            var ctx = Kontekst();
             var w = Licz(kafel, ctx);
             Assert.Equal(raport, w.RaportId);
             var r = Otworz(raport, w.Parametry, ctx);
             Assert.Equal(r.Kpi.Select(k => k.Id + "=" + k.Wartosc), w.Wskazniki.Select(k => k.Id + "=" + k.Wartosc));
             var okres = w.Parametry.Okres;
             var p = new Dictionary<string, object> { ["dzis"] = ctx.Dzis, ["od"] = okres.Od, ["do"] = okres.Do };
-            decimal probka = Dec(ctx.Wykonaj(sql, p, CancellationToken.None).Rows[0][0]);
+            decimal probka = Skalar(ctx, sql, p);
             Assert.True(probka > 0);
             Assert.Equal(probka, w.Wskazniki.Single(k => k.Id == miara).Wartosc);
         }
@@ -53,7 +49,7 @@ namespace BI.Testy
         [InlineData("aging", "FIN-01", "saldo")]
         public void ListaKaflaToWierszeRaportu(string kafel, string raport, string wartosc)
         {
-            var ctx = Ctx();
+            var ctx = Kontekst();
             var w = Licz(kafel, ctx);
             var r = Otworz(raport, w.Parametry, ctx);
             string etykieta = w.Wynik.KolumnyWymiarow.Last().Nazwa;
@@ -79,7 +75,7 @@ namespace BI.Testy
         [Fact]
         public void SprzedazToPul01ISpr01()
         {
-            var ctx = Ctx();
+            var ctx = Kontekst();
             var w = Licz("sprzedaz", ctx);
             var pul = Otworz("PUL-01", w.Parametry, ctx);
             Assert.Equal(pul.Kpi.Where(k => w.Wskazniki.Any(x => x.Id == k.Id)).Select(k => k.Id + "=" + k.Wartosc + "/" + k.Poprzednia),
@@ -92,7 +88,8 @@ namespace BI.Testy
             Assert.Equal(new[] { "Dziś", "Miesiąc", "Rok" }, t.Rows.Cast<DataRow>().Select(x => (string)x["etykieta"]));
             for (int i = 0; i < 3; i++)
             {
-                var par = new ParametryRaportu { Preset = EPresetOkresu.Wlasny, OkresOd = od[i], OkresDo = dzis, Porownanie = EPorownanie.Okres, Wymiary = new List<string>() };
+                var par = Wlasny(od[i], dzis);
+                par.Porownanie = EPorownanie.Okres; par.Wymiary = new List<string>();
                 var s = Otworz("SPR-01", par, ctx);
                 var dok = s.Kpi.Single(k => k.Id == "dokumenty");
                 var netto = s.Kpi.Single(k => k.Id == "netto");
@@ -105,7 +102,7 @@ namespace BI.Testy
         [Fact]
         public void Wykres12MiesiecyZRokiemWczesniej()
         {
-            var ctx = Ctx();
+            var ctx = Kontekst();
             var w = Licz("wykres12", ctx);
             Assert.Equal("SPR-01", w.RaportId);
             var wiersze = w.Wynik.Tabela.Rows.Cast<DataRow>().ToList();
@@ -128,7 +125,7 @@ namespace BI.Testy
         [Fact]
         public void AlertyZWarunkowRaportow()
         {
-            var demo = Ctx();
+            var demo = Kontekst();
             var w = Licz("alerty", demo);
             // Każdy alert otwiera raport, który z parametrami alertu pokazuje ten warunek.
             Assert.All(w.Alerty, a => Assert.NotEmpty(Otworz(a.RaportId, a.Parametry, demo).Tabela.Rows));
@@ -136,8 +133,8 @@ namespace BI.Testy
             Assert.True(Otworz("TOW-08", ponizej.Parametry, demo).Kpi.Single(k => k.Id == "poz_ponizej").Wartosc > 0);
             Assert.Contains(w.Alerty, a => a.RaportId == "FIN-01" && a.Poziom == 2);
             // Druga firma nie sprzedała nic poniżej kosztu; wcześniej niż próbka — nic po terminie.
-            Assert.DoesNotContain(Licz("alerty", Ctx(SerwerTestowy.Druga)).Alerty, a => a.RaportId == "TOW-08");
-            var dawno = Ctx();
+            Assert.DoesNotContain(Licz("alerty", Kontekst(SerwerTestowy.Druga)).Alerty, a => a.RaportId == "TOW-08");
+            var dawno = Kontekst();
             dawno.Dzis = new DateTime(2020, 1, 1);
             var bez = Licz("alerty", dawno).Alerty;
             Assert.DoesNotContain(bez, a => a.RaportId == "FIN-01" || a.RaportId == "MAG-02" || a.RaportId == "TOW-08");

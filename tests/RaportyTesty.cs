@@ -7,6 +7,7 @@ using System.Threading;
 using BI.Dane;
 using BI.Dane.Raporty;
 using Xunit;
+using static BI.Testy.SerwerTestowy;
 
 namespace BI.Testy
 {
@@ -16,7 +17,7 @@ namespace BI.Testy
     /// </summary>
     public class RaportyTesty
     {
-        private static readonly KontekstRaportu Ctx = new KontekstRaportu(SerwerTestowy.Dane(SerwerTestowy.Demo), 120) { Dzis = SerwerTestowy.Dzis };
+        private static readonly KontekstRaportu Ctx = Kontekst();
 
         // Pozycje sprzedaży (FS, PA, KFS, ZW) w okresie; znak jak w zestawieniach: ZW wbrew ob_Znak.
         private const string Sprz = " FROM dbo.dok__Dokument d JOIN dbo.dok_Pozycja p ON p.ob_DokHanId = d.dok_Id"
@@ -57,11 +58,8 @@ namespace BI.Testy
             var o = okres ?? Okres.ZPresetu(KatalogRaportow.Znajdz(id).DomyslnyOkres, Ctx.Dzis);
             var p = new Dictionary<string, object> { ["od"] = o.Od, ["do"] = o.Do, ["dzis"] = Ctx.Dzis };
             if (dodatkowe != null) foreach (var kv in dodatkowe) p[kv.Key] = kv.Value;
-            var v = Ctx.Wykonaj(sql, p, CancellationToken.None).Rows[0][0];
-            return v is DBNull ? 0m : Convert.ToDecimal(v, CultureInfo.InvariantCulture);
+            return Skalar(Ctx, sql, p);
         }
-
-        private static decimal Dec(object v) => v is DBNull || v == null ? 0m : Convert.ToDecimal(v, CultureInfo.InvariantCulture);
 
         private static decimal Kafel(WynikRaportu w, string id) => w.Kpi.Single(k => k.Id == id).Wartosc ?? 0m;
 
@@ -179,8 +177,8 @@ namespace BI.Testy
             foreach (DataRow r in w.Tabela.Rows)
             {
                 var od = (DateTime)r["miesiac"];
-                var sql = Ctx.Wykonaj("SELECT SUM(p.ob_WartNetto * " + Zn + ")" + Sprz, new Dictionary<string, object> { ["od"] = od, ["do"] = od.AddMonths(1) }, CancellationToken.None);
-                Rowne(Dec(sql.Rows[0][0]), Dec(r["netto"]));
+                var sql = Skalar(Ctx, "SELECT SUM(p.ob_WartNetto * " + Zn + ")" + Sprz, new Dictionary<string, object> { ["od"] = od, ["do"] = od.AddMonths(1) });
+                Rowne(sql, Dec(r["netto"]));
             }
             Assert.True(Sql("SPR-01", "SELECT SUM(p.ob_WartNetto)" + Sprz.Replace("@od", "'2026-03-01'").Replace("@do", "'2026-06-01'") + " AND d.dok_Typ IN (6, 14)") > 0);
         }

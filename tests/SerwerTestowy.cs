@@ -2,9 +2,12 @@
 // bazy przykładowe i stały „dziś”, wokół którego zbudowano dane (serwer uruchamia stubs/SqlServer/start.sh).
 
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using BI.Dane;
+using BI.Dane.Raporty;
 
 namespace BI.Testy
 {
@@ -22,7 +25,7 @@ namespace BI.Testy
         public static readonly DateTime Dzis = new DateTime(2026, 6, 20);
 
         private static readonly string Katalog = Path.Combine(KatalogRepozytorium(), "stubs", "SqlServer");
-        private static readonly int Port = int.TryParse(Environment.GetEnvironmentVariable("BI_SQL_PORT"), out var p) ? p : int.Parse(Ustawienie("BI_SQL_PORT"));
+        private static readonly int Port = int.Parse(Ustawienie("BI_SQL_PORT"));
 
         public static DanePolaczenia Dane(string baza = Podmiot)
         {
@@ -36,9 +39,25 @@ namespace BI.Testy
             };
         }
 
+        /// <summary>Kontekst raportów na bazie <paramref name="baza"/> z „dziś” próbki.</summary>
+        public static KontekstRaportu Kontekst(string baza = Podmiot) => new KontekstRaportu(Dane(baza), 120) { Dzis = Dzis };
+
+        /// <summary>Parametry raportu z okresem własnym [od, do].</summary>
+        public static ParametryRaportu Wlasny(DateTime od, DateTime @do)
+            => new ParametryRaportu { Preset = EPresetOkresu.Wlasny, OkresOd = od, OkresDo = @do };
+
+        /// <summary>Liczba z komórki wyniku (NULL = 0).</summary>
+        public static decimal Dec(object v) => v is DBNull || v == null ? 0m : Convert.ToDecimal(v, System.Globalization.CultureInfo.InvariantCulture);
+
+        /// <summary>Pierwsza komórka wyniku zapytania na próbce jako liczba.</summary>
+        public static decimal Skalar(KontekstRaportu ctx, string sql, Dictionary<string, object> parametry)
+            => Dec(ctx.Wykonaj(sql, parametry, CancellationToken.None).Rows[0][0]);
+
+        // Jak w start.sh: zmienna środowiska o tej samej nazwie ma pierwszeństwo przed ustawienia.env.
         private static string Ustawienie(string nazwa)
-            => File.ReadAllLines(Path.Combine(Katalog, "ustawienia.env"))
-                .Select(l => l.Split('=', 2)).First(w => w.Length == 2 && w[0].Trim() == nazwa)[1].Trim();
+            => Environment.GetEnvironmentVariable(nazwa) is string z && z != "" ? z
+                : File.ReadAllLines(Path.Combine(Katalog, "ustawienia.env"))
+                    .Select(l => l.Split('=', 2)).First(w => w.Length == 2 && w[0].Trim() == nazwa)[1].Trim();
 
         private static string KatalogRepozytorium()
         {

@@ -1,31 +1,30 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using BI.Dane;
 using BI.Dane.Raporty;
 using Xunit;
+using static BI.Testy.SerwerTestowy;
 
 namespace BI.Testy
 {
     /// <summary>Reguły silnika raportów, każda na raporcie katalogu liczonym na firmie przykładowej serwera zastępczego.</summary>
     public class SilnikTesty
     {
-        private static readonly KontekstRaportu Ctx = new KontekstRaportu(SerwerTestowy.Dane(SerwerTestowy.Demo), 120) { Dzis = SerwerTestowy.Dzis };
+        private static readonly KontekstRaportu Ctx = Kontekst();
 
         private static WynikRaportu Raport(string id, Action<ParametryRaportu> zmien = null, DateTime? od = null, DateTime? @do = null)
         {
-            var p = new ParametryRaportu { Preset = EPresetOkresu.Wlasny, OkresOd = od ?? new DateTime(2026, 1, 1), OkresDo = @do ?? SerwerTestowy.Dzis };
+            var p = Wlasny(od ?? new DateTime(2026, 1, 1), @do ?? Dzis);
             zmien?.Invoke(p);
             return SilnikRaportow.Wykonaj(KatalogRaportow.Znajdz(id), p, Ctx, CancellationToken.None);
         }
 
-        private static decimal D(object v) => v is DBNull ? 0m : Convert.ToDecimal(v, CultureInfo.InvariantCulture);
         private static decimal Kafel(WynikRaportu w, string id) => w.Kpi.First(k => k.Id == id).Wartosc.Value;
-        private static decimal Suma(WynikRaportu w, string kol) => w.Tabela.Rows.Cast<DataRow>().Sum(r => D(r[kol]));
+        private static decimal Suma(WynikRaportu w, string kol) => w.Tabela.Rows.Cast<DataRow>().Sum(r => Dec(r[kol]));
 
         [Fact]
         public void JoinTylkoDlaUzytychWymiarow()
@@ -47,7 +46,7 @@ namespace BI.Testy
             // Lista: wybrany magazyn = jego wiersz w podziale na magazyny.
             var mag = Raport("SPR-01", p => p.Filtr("magazyn").Wybrane = new List<string> { "2" });
             var wgMag = Raport("SPR-03", p => p.Wymiary = new List<string> { "magazyn" });
-            Assert.Equal(wgMag.Tabela.Rows.Cast<DataRow>().Where(r => D(r["magazyn_k"]) == 2).Sum(r => D(r["netto"])), Kafel(mag, "netto"));
+            Assert.Equal(wgMag.Tabela.Rows.Cast<DataRow>().Where(r => Dec(r["magazyn_k"]) == 2).Sum(r => Dec(r["netto"])), Kafel(mag, "netto"));
             Assert.Contains("@od", mag.Sql);
             Assert.DoesNotContain("2026", mag.Sql);
 
@@ -60,7 +59,7 @@ namespace BI.Testy
 
             // Przełącznik i parametr {p:id} (bufor w punkcie zamówienia).
             var nierozliczone = Raport("SPR-12", p => p.Filtr("nierozliczone").Tekst = "1");
-            Assert.All(nierozliczone.Tabela.Rows.Cast<DataRow>(), r => Assert.NotEqual(0m, D(r["do_zaplaty"])));
+            Assert.All(nierozliczone.Tabela.Rows.Cast<DataRow>(), r => Assert.NotEqual(0m, Dec(r["do_zaplaty"])));
             Assert.True(nierozliczone.Tabela.Rows.Count < Raport("SPR-12").Tabela.Rows.Count);
             var bufor0 = Raport("TOW-07", p => p.Filtr("bufor").Tekst = "0");
             Assert.Contains("@bufor", bufor0.Sql);
@@ -74,10 +73,10 @@ namespace BI.Testy
             var z = Raport("SPR-04", miary);
             var bez = Raport("SPR-04", p => { miary(p); p.ZKorektami = false; });
             Assert.Contains(KatalogRaportow.Znajdz("SPR-04").Zrodlo.SqlBezKorekt, bez.Sql);
-            decimal korekty = D(z.Tabela.Rows[0]["korekty_wart"]);
+            decimal korekty = Dec(z.Tabela.Rows[0]["korekty_wart"]);
             Assert.True(korekty < 0);
             Assert.Equal(Kafel(z, "netto") - korekty, Kafel(bez, "netto"));
-            Assert.Equal(0m, D(bez.Tabela.Rows[0]["korekty_wart"]));
+            Assert.Equal(0m, Dec(bez.Tabela.Rows[0]["korekty_wart"]));
         }
 
         [Fact]
@@ -93,7 +92,7 @@ namespace BI.Testy
             Assert.True(Kafel(w, "dokumenty") <= Suma(w, "dokumenty"));
 
             var mag02 = Raport("MAG-02", p => p.Wymiary = new List<string> { "kontrahent" }, new DateTime(2025, 6, 1));
-            Assert.Equal(mag02.Tabela.Rows.Cast<DataRow>().Max(r => D(r["najstarszy"])), Kafel(mag02, "najstarszy"));
+            Assert.Equal(mag02.Tabela.Rows.Cast<DataRow>().Max(r => Dec(r["najstarszy"])), Kafel(mag02, "najstarszy"));
             // Składnik sumy przeliczanej jest liczony, choć nie jest pokazywany.
             var tow07 = Raport("TOW-07");
             Assert.True(tow07.Kolumna("dostepne_i_zd").Ukryta);
@@ -107,22 +106,22 @@ namespace BI.Testy
             var okresy = w.Kolumny.Where(k => k.Nazwa.StartsWith("netto_", StringComparison.Ordinal)).ToList();
             Assert.Equal(new[] { "2026-01", "2026-02", "2026-03", "2026-04", "2026-05", "2026-06" }, okresy.Select(k => k.Naglowek));
             foreach (DataRow r in w.Tabela.Rows)
-                Assert.Equal(D(r["netto"]), okresy.Sum(k => D(r[k.Nazwa])));
+                Assert.Equal(Dec(r["netto"]), okresy.Sum(k => Dec(r[k.Nazwa])));
         }
 
         [Fact]
         public void UdzialIAbc()
         {
             var w = Raport("KH-01", p => p.Wymiary = new List<string> { "kontrahent" });
-            var netto = w.Tabela.Rows.Cast<DataRow>().Select(r => D(r["netto"])).ToList();
+            var netto = w.Tabela.Rows.Cast<DataRow>().Select(r => Dec(r["netto"])).ToList();
             Assert.Equal(netto.OrderByDescending(x => x), netto);
             Assert.Equal(100m, Math.Round(Suma(w, "udzial"), 6));
             decimal przed = 0;
             foreach (DataRow r in w.Tabela.Rows)
             {
                 Assert.Equal(przed < 80 ? "A" : przed < 95 ? "B" : "C", r["abc"]);
-                przed += D(r["udzial"]);
-                Assert.Equal(przed, D(r["skum"]));
+                przed += Dec(r["udzial"]);
+                Assert.Equal(przed, Dec(r["skum"]));
             }
             Assert.Contains("B", w.Tabela.Rows.Cast<DataRow>().Select(r => r["abc"]));
         }
@@ -165,9 +164,8 @@ namespace BI.Testy
         [Fact]
         public async Task AnulowanieToOperationCanceled()
         {
-            var p = new ParametryRaportu { Preset = EPresetOkresu.Wlasny, OkresOd = new DateTime(2026, 1, 1), OkresDo = SerwerTestowy.Dzis };
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
-                SilnikRaportow.WykonajAsync(KatalogRaportow.Znajdz("SPR-01"), p, Ctx, new CancellationToken(true)));
+                SilnikRaportow.WykonajAsync(KatalogRaportow.Znajdz("SPR-01"), Wlasny(new DateTime(2026, 1, 1), Dzis), Ctx, new CancellationToken(true)));
         }
     }
 }

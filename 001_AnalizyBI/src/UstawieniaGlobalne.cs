@@ -83,7 +83,7 @@ namespace AnalizyBI
         #endregion
 
         #region LICENCJA
-        // Stan licencji zmienia tylko OdswiezStanLicencji, pod tą blokadą.
+        // Wołający OdswiezStanLicencji trzymają tę blokadę.
         public static readonly object BlokadaOdswiezania = new object();
 
         public static bool Demo { get; set; } = true;
@@ -134,14 +134,7 @@ namespace AnalizyBI
                     }
                 }
                 if (stan == null)
-                {
-                    PowodDemo = EPowodDemo.BladPobrania;
-                    return new StanLicencji
-                    {
-                        Podstawowa = new StatusLicencji { BladPobrania = true },
-                        AllIn = new StatusLicencji { BladPobrania = true }
-                    };
-                }
+                    return StanBleduPobrania();
 
                 StatusLicencji podst = stan.Podstawowa ?? new StatusLicencji();
                 SprawdzDate(podst);
@@ -176,13 +169,19 @@ namespace AnalizyBI
             }
             catch
             {
-                PowodDemo = EPowodDemo.BladPobrania;
-                return new StanLicencji
-                {
-                    Podstawowa = new StatusLicencji { BladPobrania = true },
-                    AllIn = new StatusLicencji { BladPobrania = true }
-                };
+                return StanBleduPobrania();
             }
+        }
+
+        // Licencji nie udało się pobrać: demo z powodem BladPobrania.
+        private static StanLicencji StanBleduPobrania()
+        {
+            PowodDemo = EPowodDemo.BladPobrania;
+            return new StanLicencji
+            {
+                Podstawowa = new StatusLicencji { BladPobrania = true },
+                AllIn = new StatusLicencji { BladPobrania = true }
+            };
         }
 
         // Licencja z minioną datą ważności jest wygasła, cokolwiek podał serwer (także zapamiętana odpowiedź).

@@ -15,10 +15,11 @@ namespace SqlServerZastepczy
 {
     public class Ustawienia
     {
-        public int Port = Liczba("BI_SQL_PORT", 14330);
-        public string Uzytkownik = Tekst("BI_SQL_UZYTKOWNIK", "bi");
-        public string Haslo = Tekst("BI_SQL_HASLO", "Haslo.123");
-        public int PortPg = Liczba("BI_PG_PORT", 5432);
+        // Wartości daje start.sh (z ustawienia.env i portu klastra PostgreSQL) — tu bez drugiego kompletu domyślnych.
+        public int Port = int.Parse(Environment.GetEnvironmentVariable("BI_SQL_PORT"));
+        public string Uzytkownik = Environment.GetEnvironmentVariable("BI_SQL_UZYTKOWNIK");
+        public string Haslo = Environment.GetEnvironmentVariable("BI_SQL_HASLO");
+        public int PortPg = int.Parse(Environment.GetEnvironmentVariable("BI_PG_PORT"));
 
         /// <summary>Połączenie z bazą PostgreSQL (ta sama para użytkownik/hasło co logowanie SQL).</summary>
         public string PolaczeniePg(string baza) => new NpgsqlConnectionStringBuilder
@@ -26,11 +27,6 @@ namespace SqlServerZastepczy
             Host = "127.0.0.1", Port = PortPg, Username = Uzytkownik, Password = Haslo, Database = baza,
             SearchPath = "dbo,public", Timezone = "UTC", MaxPoolSize = 20
         }.ConnectionString;
-
-        private static string Tekst(string nazwa, string domyslna)
-            => string.IsNullOrEmpty(Environment.GetEnvironmentVariable(nazwa)) ? domyslna : Environment.GetEnvironmentVariable(nazwa);
-
-        private static int Liczba(string nazwa, int domyslna) => int.TryParse(Environment.GetEnvironmentVariable(nazwa), out var v) ? v : domyslna;
     }
 
     public static class Dziennik
@@ -68,8 +64,8 @@ namespace SqlServerZastepczy
             SlownikNazw.Wczytaj("schemat.sql");
             var nasluch = new TcpListener(IPAddress.Loopback, u.Port);
             nasluch.Start();
-            if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("BI_SQL_PID")))
-                System.IO.File.WriteAllText(Environment.GetEnvironmentVariable("BI_SQL_PID"), Environment.ProcessId.ToString());
+            var plikPid = Environment.GetEnvironmentVariable("BI_SQL_PID");
+            if (!string.IsNullOrEmpty(plikPid)) System.IO.File.WriteAllText(plikPid, Environment.ProcessId.ToString());
             Dziennik.Pisz("nasłuch 127.0.0.1:" + u.Port);
             while (true)
             {

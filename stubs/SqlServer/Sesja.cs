@@ -52,7 +52,7 @@ namespace SqlServerZastepczy
                                 break;
                             }
                         case 0x0E:  // żądanie menedżera transakcji (np. z resetu puli): odpowiedź pusta
-                            { var p = new PisarzTds(); p.Done(0xFD, 0, 0, 0); Wyslij(p); break; }
+                            Wyslij(PisarzTds.Sam(0xFD, 0)); break;
                         default:
                             Dziennik.Pisz("nieznany pakiet " + typ);
                             return;
@@ -68,10 +68,10 @@ namespace SqlServerZastepczy
         {
             PisarzTds odp;
             try { odp = await w.Wykonaj(typ, dane); }
-            catch (Exception ex) { Dziennik.Pisz("wykonanie: " + ex); odp = new PisarzTds(); odp.Blad(50000, 16, ex.Message); odp.Done(0xFD, 2, 0, 0); }
+            catch (Exception ex) { Dziennik.Pisz("wykonanie: " + ex); odp = PisarzTds.ZBledem(0xFD, 50000, ex.Message); }
             lock (zamek)
             {
-                if (przerwane) { odp = new PisarzTds(); odp.Done(0xFD, 0x20, 0, 0); }
+                if (przerwane) odp = PisarzTds.Sam(0xFD, 0x20);
                 biezacy = null;
                 przerwane = false;
                 Wyslij(odp);
@@ -85,7 +85,7 @@ namespace SqlServerZastepczy
             {
                 Dziennik.Pisz("ATTENTION" + (biezacy != null ? " — przerywam" : ""));
                 if (biezacy != null) { przerwane = true; biezacy.Anuluj(); return; }
-                var p = new PisarzTds(); p.Done(0xFD, 0x20, 0, 0); Wyslij(p);
+                Wyslij(PisarzTds.Sam(0xFD, 0x20));
             }
         }
 
@@ -111,23 +111,18 @@ namespace SqlServerZastepczy
 
         private async Task<bool> Logowanie(byte[] d)
         {
-            var c = new CzytnikTds(d);
             int rozmiar = BitConverter.ToInt32(d, 8);
-            string Pole(int off)
-            {
-                int ib = d[off] | (d[off + 1] << 8), cch = d[off + 2] | (d[off + 3] << 8);
-                return Encoding.Unicode.GetString(d, ib, cch * 2);
-            }
-            string uzytkownik = Pole(40);
-            int ibH = d[44] | (d[45] << 8), cchH = d[46] | (d[47] << 8);
-            var h = new byte[cchH * 2];
+            // pole LOGIN7: przesunięcie i długość w znakach (po 2 bajty) pod adresem off
+            byte[] Pole(int off) => d.AsSpan(d[off] | (d[off + 1] << 8), 2 * (d[off + 2] | (d[off + 3] << 8))).ToArray();
+            string uzytkownik = Encoding.Unicode.GetString(Pole(40));
+            var h = Pole(44);
             for (int i = 0; i < h.Length; i++)
             {
-                int b = d[ibH + i] ^ 0xA5;
+                int b = h[i] ^ 0xA5;
                 h[i] = (byte)(((b & 0x0F) << 4) | (b >> 4));
             }
             string haslo = Encoding.Unicode.GetString(h);
-            string zadana = Pole(68);
+            string zadana = Encoding.Unicode.GetString(Pole(68));
             if (string.IsNullOrEmpty(zadana)) zadana = "master";
 
             var odp = new PisarzTds();

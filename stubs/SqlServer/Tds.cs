@@ -32,7 +32,18 @@ namespace SqlServerZastepczy
         public PisarzTds() { w = new BinaryWriter(s, Encoding.Unicode); }
 
         public byte[] Bajty => s.ToArray();
-        public bool Pusty => s.Length == 0;
+
+        /// <summary>Odpowiedź z samym tokenem końca (bez wyników).</summary>
+        public static PisarzTds Sam(byte token, int status)
+        {
+            var p = new PisarzTds(); p.Done(token, status, 0, 0); return p;
+        }
+
+        /// <summary>Odpowiedź z jednym błędem (klasa 16) i tokenem końca ze statusem błędu.</summary>
+        public static PisarzTds ZBledem(byte token, int numer, string tresc)
+        {
+            var p = new PisarzTds(); p.Blad(numer, 16, tresc); p.Done(token, 2, 0, 0); return p;
+        }
 
         public void B(byte b) => w.Write(b);
         public void U16(int v) => w.Write((ushort)v);

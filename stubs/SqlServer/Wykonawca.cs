@@ -54,7 +54,8 @@ namespace SqlServerZastepczy
                 }
                 var bazy = await Bazy.Lista(ustawienia);
                 przep = Przepisywacz.Przepisz(sql, parametry.Select(p => p.Nazwa), bazy);
-                Dziennik.Pisz("[" + baza + "] " + Regex.Replace(sql.Trim(), @"\s+", " ").Substring(0, Math.Min(150, Regex.Replace(sql.Trim(), @"\s+", " ").Length)));
+                var jednaLinia = Regex.Replace(sql.Trim(), @"\s+", " ");
+                Dziennik.Pisz("[" + baza + "] " + jednaLinia.Substring(0, Math.Min(150, jednaLinia.Length)));
                 if (przep.Sql.Trim(';', ' ') == "")
                     odp.Done(tokenKonca, 0, 0, 0);
                 else
@@ -73,17 +74,13 @@ namespace SqlServerZastepczy
             catch (BladSql ex)
             {
                 Dziennik.Pisz("błąd " + ex.Numer + ": " + ex.Message + "\n" + sql);
-                odp = new PisarzTds();
-                odp.Blad(ex.Numer, 16, ex.Message);
-                odp.Done(tokenKonca, 2, 0, 0);
+                odp = PisarzTds.ZBledem(tokenKonca, ex.Numer, ex.Message);
             }
             catch (PostgresException ex)
             {
                 var (numer, tresc) = Bledy.Mapuj(ex, przep);
                 Dziennik.Pisz("błąd PostgreSQL " + ex.SqlState + ": " + ex.MessageText + " → " + numer + "\n" + sql + "\n  => " + przep?.Sql);
-                odp = new PisarzTds();
-                odp.Blad(numer, 16, tresc);
-                odp.Done(tokenKonca, 2, 0, 0);
+                odp = PisarzTds.ZBledem(tokenKonca, numer, tresc);
             }
             if (rpc) { odp.ReturnStatus(0); odp.Done(0xFE, 0, 0xE0, 0); }
             return odp;

@@ -36,7 +36,7 @@ namespace AnalizyBI.Raporty
         /// </summary>
         public static void Zastosuj(WynikRaportu wynik, DefinicjaRaportu def = null)
         {
-            if (!(def == null ? Aktywne : AktywneDla(def)) || wynik == null || wynik.Tabela == null)
+            if (!AktywneDla(def) || wynik == null || wynik.Tabela == null)
                 return;
             DataTable t = wynik.Tabela;
             foreach (DataColumn kol in t.Columns)

@@ -44,7 +44,6 @@ namespace AnalizyBI.Raporty
         private readonly List<string> _wybrane = new List<string>();
         private List<PozycjaWyboru> _pozycje = new List<PozycjaWyboru>();
         private List<string> _wybranePrzyOtwarciu;
-        private string _nazwa;
         private bool _laduje;
 
         public FiltrWieloWyboru()
@@ -59,8 +58,8 @@ namespace AnalizyBI.Raporty
         /// <summary>Etykieta nad listą.</summary>
         public string Nazwa
         {
-            get => _nazwa;
-            set { _nazwa = value; textBlockNazwa.Text = value; }
+            get => textBlockNazwa.Text;
+            set => textBlockNazwa.Text = value;
         }
 
         /// <summary>Lista jest wczytywana — przycisk pokazuje „wczytywanie…” i jest nieaktywny.</summary>

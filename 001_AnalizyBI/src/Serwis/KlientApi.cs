@@ -27,7 +27,7 @@ namespace AnalizyBI.Serwis
 
         /// <summary>
         /// Wysyła pola formularza (POST) pod adres i zwraca treść odpowiedzi; null, gdy adres jest pusty,
-        /// serwer nie odpowiedział albo odpowiedział błędem. Nie rzuca. Woływane w wątku roboczym.
+        /// serwer nie odpowiedział albo odpowiedział błędem. Nie rzuca. Wywoływane w wątku roboczym.
         /// </summary>
         public static string Wyslij(string adres, Dictionary<string, string> pola)
         {
