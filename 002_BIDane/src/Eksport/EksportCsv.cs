@@ -82,7 +82,7 @@ namespace BI.Dane.Eksport
             {
                 case ESumowanie.Suma:
                 case ESumowanie.Unikalna:
-                    return wartosci.Where(Liczba).Sum(v => Convert.ToDecimal(v, CultureInfo.InvariantCulture));
+                    return SumaKolumny(wiersze, k.Nazwa);
                 case ESumowanie.Max:
                     return wartosci.Count > 0 ? wartosci.Cast<IComparable>().Max() : null;
                 case ESumowanie.Min:

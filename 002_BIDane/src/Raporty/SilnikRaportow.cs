@@ -135,7 +135,7 @@ namespace BI.Dane.Raporty
             var zr = def.Zrodlo;
             var zap = new ZapytanieZrodla(def, par, ctx, okres);
             // Okresy w kolumnach tylko na źródle z okresem na własnej kolumnie daty.
-            var przestawna = zr.MaOkres && !zr.OkresTylkoWPodzapytaniu && zap.KolumnaDaty != null ? par.Przestawna : EGranulacja.Brak;
+            var przestawna = zap.OkresNaKolumnieDaty ? par.Przestawna : EGranulacja.Brak;
 
             var wymiary = (par.Wymiary ?? def.DomyslneWymiary)
                 .Select(id => def.Wymiary.FirstOrDefault(x => x.Id == id)).Where(x => x != null).Distinct()
@@ -281,12 +281,12 @@ namespace BI.Dane.Raporty
         {
             var klucze = kolWymiarow.Select(k => k.KolumnaKlucza ?? k.Nazwa).ToList();
             var wiersze = new Dictionary<string, DataRow>(StringComparer.Ordinal);
-            foreach (DataRow r in t.Rows) wiersze[Klucz(r, klucze)] = r;
+            foreach (DataRow r in t.Rows) wiersze[Definicje.Wspolne.KluczWiersza(r, klucze)] = r;
             var okresy = tp.Rows.Cast<DataRow>().Select(r => r[KolumnaOkresu]).OfType<DateTime>().Distinct().OrderBy(d => d).ToList();
             var kolumny = new List<KolumnaWyniku>();
             foreach (var p in okresy)
             {
-                string sufiks = "_" + p.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
+                string sufiks = Sufiks(p);
                 foreach (var m in miary)
                 {
                     t.Columns.Add(m.Id + sufiks, tp.Columns[m.Id].DataType);
@@ -300,15 +300,15 @@ namespace BI.Dane.Raporty
             }
             foreach (DataRow r in tp.Rows)
             {
-                if (!(r[KolumnaOkresu] is DateTime p) || !wiersze.TryGetValue(Klucz(r, klucze), out var cel)) continue;
-                string sufiks = "_" + p.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
+                if (!(r[KolumnaOkresu] is DateTime p) || !wiersze.TryGetValue(Definicje.Wspolne.KluczWiersza(r, klucze), out var cel)) continue;
+                string sufiks = Sufiks(p);
                 foreach (var m in miary) cel[m.Id + sufiks] = r[m.Id];
             }
             return kolumny;
         }
 
-        private static string Klucz(DataRow r, List<string> kolumny)
-            => string.Join("\u001F", kolumny.Select(k => r[k] == DBNull.Value ? "" : Convert.ToString(r[k], CultureInfo.InvariantCulture)));
+        /// <summary>Sufiks nazw kolumn okresu zaczynającego się w <paramref name="od"/>.</summary>
+        private static string Sufiks(DateTime od) => "_" + od.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
 
         /// <summary>
         /// Udział % miary głównej w sumie wyniku; z ABC także udział skumulowany i klasa
@@ -407,7 +407,6 @@ namespace BI.Dane.Raporty
         /// <summary>Wykonuje zapytanie; kolumny wyniku da się potem zmieniać (obróbki, wersja demo).</summary>
         private static DataTable Odczytaj(KontekstRaportu ctx, Zapytanie z, CancellationToken ct)
         {
-            ct.ThrowIfCancellationRequested();
             var t = ctx.Wykonaj(z.Sql, z.Parametry, ct);
             foreach (DataColumn c in t.Columns)
             {

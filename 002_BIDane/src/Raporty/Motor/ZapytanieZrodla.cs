@@ -62,7 +62,8 @@ namespace BI.Dane.Raporty.Motor
             }
 
             // Okres półotwarty [od, do) na kolumnie daty; źródło z okresem w podzapytaniu czyta @od/@do samo.
-            if (zr.MaOkres && !zr.OkresTylkoWPodzapytaniu && KolumnaDaty != null)
+            OkresNaKolumnieDaty = zr.MaOkres && !zr.OkresTylkoWPodzapytaniu && KolumnaDaty != null;
+            if (OkresNaKolumnieDaty)
                 _warunki.Add(KolumnaDaty + " >= @od AND " + KolumnaDaty + " < @do");
             if (!par.ZKorektami && !string.IsNullOrEmpty(zr.SqlBezKorekt))
                 _warunki.Add(zr.SqlBezKorekt);
@@ -71,7 +72,8 @@ namespace BI.Dane.Raporty.Motor
         /// <summary>Kolumna daty źródła dla typu daty z parametrów (podstawia się za {data}).</summary>
         internal string KolumnaDaty { get; }
 
-        internal IDictionary<string, object> Parametry => _parametry;
+        /// <summary>Okres raportu zawęża własną kolumnę daty źródła (nie podzapytanie).</summary>
+        internal bool OkresNaKolumnieDaty { get; }
 
         internal void Wymaga(string[] aliasy)
         {
