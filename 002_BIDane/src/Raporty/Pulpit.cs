@@ -227,25 +227,14 @@ namespace BI.Dane.Raporty
         /// <summary>
         /// Sprzedaż dziś, od początku miesiąca i od początku roku wobec poprzedniego okresu tej samej długości — wskaźniki
         /// raportu PUL-01 (<see cref="Definicje.DefinicjePulpit.Wskazniki"/>), a na wykresie obok sprzedaży liczba dokumentów
-        /// tych okresów z SPR-01 po dniach.
+        /// tych okresów z tych samych zapytań SPR-01.
         /// </summary>
         private static WynikKafla Sprzedaz(KontekstRaportu ctx, CancellationToken ct)
         {
-            var kpi = Definicje.DefinicjePulpit.Wskazniki(ctx, ct);
+            var dokumenty = new Dictionary<string, decimal?[]>();
+            var kpi = Definicje.DefinicjePulpit.Wskazniki(ctx, ct, dokumenty);
             var dzis = ctx.Dzis.Date;
-            var okresy = new[]
-            {
-                Tuple.Create("Dziś", "netto_dzis", new Okres(dzis, dzis.AddDays(1))),
-                Tuple.Create("Miesiąc", "netto_mies", new Okres(new DateTime(dzis.Year, dzis.Month, 1), dzis.AddDays(1))),
-                Tuple.Create("Rok", "netto_rok", new Okres(new DateTime(dzis.Year, 1, 1), dzis.AddDays(1)))
-            };
-            // Dokument ma jedną datę, więc dokumenty okresu to suma dokumentów jego dni — jedno zapytanie na wszystkie okresy.
-            var par = Parametry("SPR-01", ctx, new Okres(okresy.Min(o => o.Item3.DoPorownania(EPorownanie.Okres).Od), dzis.AddDays(1)));
-            par.Wymiary = new List<string> { "dzien" };
-            par.Miary = new List<string> { "dokumenty" };
-            var dni = SilnikRaportow.WykonajAgregat(KatalogRaportow.Znajdz("SPR-01"), par, ctx, ct).Tabela.Rows.Cast<DataRow>()
-                .Where(r => r["dzien"] is DateTime).ToList();
-            Func<Okres, decimal> dokumenty = o => dni.Where(r => (DateTime)r["dzien"] >= o.Od && (DateTime)r["dzien"] < o.Do).Sum(r => Liczba(r["dokumenty"]));
+            var okresy = new[] { Tuple.Create("Dziś", "netto_dzis"), Tuple.Create("Miesiąc", "netto_mies"), Tuple.Create("Rok", "netto_rok") };
 
             var t = new DataTable("sprzedaz");
             t.Columns.Add("etykieta", typeof(string));
@@ -256,7 +245,7 @@ namespace BI.Dane.Raporty
             foreach (var o in okresy)
             {
                 var netto = kpi.First(k => k.Id == o.Item2);
-                t.Rows.Add(o.Item1, dokumenty(o.Item3), dokumenty(o.Item3.DoPorownania(EPorownanie.Okres)), netto.Wartosc ?? 0m, netto.Poprzednia ?? 0m);
+                t.Rows.Add(o.Item1, dokumenty[o.Item2][0] ?? 0m, dokumenty[o.Item2][1] ?? 0m, netto.Wartosc ?? 0m, netto.Poprzednia ?? 0m);
             }
             var kolEtykiety = new KolumnaWyniku { Nazwa = "etykieta", Naglowek = "Okres", Format = EFormat.Tekst, Wymiar = true };
             var wynik = new WynikRaportu

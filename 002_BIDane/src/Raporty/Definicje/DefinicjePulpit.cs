@@ -24,8 +24,10 @@ namespace BI.Dane.Raporty.Definicje
         /// <summary>
         /// Wskaźniki pulpitu na dzień ctx.Dzis (Id: netto_dzis, netto_mies, netto_rok, marza_proc, dokumenty,
         /// sredni_dok, naleznosci, nal_po_terminie, zob_7dni, magazyn) — dla raportu PUL-01 i kafli pulpitu.
+        /// <paramref name="dokumenty"/>, gdy podany, dostaje dla netto_dzis, netto_mies i netto_rok liczbę
+        /// dokumentów sprzedaży okresu i okresu poprzedniego.
         /// </summary>
-        public static List<Kpi> Wskazniki(KontekstRaportu ctx, CancellationToken ct)
+        public static List<Kpi> Wskazniki(KontekstRaportu ctx, CancellationToken ct, IDictionary<string, decimal?[]> dokumenty = null)
         {
             var dzis = ctx.Dzis.Date;
             var wynik = new List<Kpi>();
@@ -45,6 +47,7 @@ namespace BI.Dane.Raporty.Definicje
                 wynik.Add(new Kpi { Id = o.Item1, Nazwa = o.Item2, Wartosc = Liczba(b, "netto"), Poprzednia = Liczba(p, "netto"), Format = EFormat.Kwota,
                     OpisPorownania = poprzedni.ToString() });
                 if (o.Item1 == "netto_mies") { miesiac = b; miesiacPoprz = p; }
+                if (dokumenty != null) dokumenty[o.Item1] = new[] { Liczba(b, "dokumenty"), Liczba(p, "dokumenty") };
             }
             string opisMies = okresy[1].Item3.DoPorownania(EPorownanie.Okres).ToString();
             wynik.Add(new Kpi { Id = "marza_proc", Nazwa = "Marża % — miesiąc", Wartosc = Liczba(miesiac, "marza_proc"), Poprzednia = Liczba(miesiacPoprz, "marza_proc"),
