@@ -129,7 +129,8 @@ namespace BI.Testy
         [Fact]
         public void KafleZPorownaniem()
         {
-            var czerwiec = Raport("SPR-06", p => p.Porownanie = EPorownanie.Okres, new DateTime(2026, 6, 1));
+            // Bez ustawienia porównania: poprzedni okres tej samej długości.
+            var czerwiec = Raport("SPR-06", null, new DateTime(2026, 6, 1));
             var maj = Raport("SPR-06", null, new DateTime(2026, 5, 12), new DateTime(2026, 5, 31));
             Assert.Equal(new DateTime(2026, 5, 12), czerwiec.OkresPorownania.Od);
             Assert.Equal(Kafel(maj, "netto"), czerwiec.Kpi.First(k => k.Id == "netto").Poprzednia);

@@ -1013,9 +1013,10 @@ namespace AnalizyBI
                 l.Foreground = UstawieniaGlobalne.KolorOstrzezenie;
             }
         }
-        //odświeża widok ustawień po zmianie profilu
+        //odświeża widok ustawień i ulubione modułów po zmianie profilu
         private void OdswiezWidokiPoZmianieProfilu()
         {
+            AnalizyBI.Raporty.RaportView.ZglosZmianeUlubionych();
             try
             {
                 Ustawienia_Ustawienia.PrzeladujZProfilu();

@@ -165,6 +165,8 @@ namespace AnalizyBI
                     // serwera nie zdejmuje demo — inaczej zdjąłby je każdy serwer wpisany w ustawieniach.
                     PowodDemo = EPowodDemo.BlednyKlucz;
                 }
+                // Pokazany stan All Inclusive zgadza się z tym, na co program pozwala.
+                if (!AllInclusive && stan.AllIn != null) stan.AllIn.Wazna = false;
                 return stan;
             }
             catch

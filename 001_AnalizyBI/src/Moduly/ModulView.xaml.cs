@@ -48,6 +48,7 @@ namespace AnalizyBI.Moduly
             // zmiana zakładki ★ gdziekolwiek (też na pulpicie) odświeża kafelki w tym module:
             RaportView.UlubioneZmienione += () =>
             {
+                if (Modul == EModul.Pulpit) return;        // pulpit nie ma listy ulubionych
                 // A star toggled anywhere changes only the favourites, not Modul, so the cache
                 // guard must be cleared or ZbudujListe would return early.
                 _zbudowanoDla = null;                       // wymuś przebudowę niezależnie od Modul

@@ -887,6 +887,14 @@ namespace AnalizyBI.Pulpit
 
         private void buttonOdswiez_Click(object sender, RoutedEventArgs e) => Odswiez();
 
+        /// "?": objaśnienie pulpitu z tytułów i opisów kafli.
+        private void buttonInfo_Click(object sender, RoutedEventArgs e)
+        {
+            MessageBox.Show(Window.GetWindow(this),
+                string.Join("\n\n", BI.Dane.Raporty.Pulpit.Kafle.Select(k => k.Tytul + " — " + k.Opis)),
+                "Objaśnienie pulpitu", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+
         private static void Loguj(string wiadomosc, ERodzajInfo rodzaj = ERodzajInfo.Zwykly)
         {
             // Any logging failure is swallowed, so logging can never break the dashboard.

@@ -1393,6 +1393,9 @@ namespace AnalizyBI.Raporty
         /// <summary>Ulubione raporty (lista menu Raporty) — trzymane w profilu jako Id raportów; zmienione → przebudowa paneli.</summary>
         public static event Action UlubioneZmienione;
 
+        /// <summary>Ulubione zmienione bez gwiazdki (zmiana profilu) — panele przebudowują się jak po przełączeniu ★.</summary>
+        public static void ZglosZmianeUlubionych() => UlubioneZmienione?.Invoke();
+
         private static bool JestUlubiony(string id)
         {
             var profil = AnalizyBI.UI_UserSettings.UIManager.Ustawienia.Aktywny;

@@ -106,12 +106,13 @@ namespace AnalizyBI.Raporty
                                        + (wynik.Ostrzezenia.Count > 0 ? "\n" + string.Join("\n", wynik.Ostrzezenia.Select(o => "⚠ " + o)) : "");
                 // Wiersze, w których Szczegóły potrafią dalej schodzić.
                 if (wynik.Tabela.Columns.Contains("mr_id")) _dalej = EDrazenie.RuchyDostawy;
+                else if (wynik.Tabela.Columns.Contains("nzf_id")) _dalej = EDrazenie.SplatyRozrachunku;
                 else if (wynik.Tabela.Columns.Contains("dok_id")) _dalej = EDrazenie.PozycjeDokumentu;
                 else if (wynik.Tabela.Columns.Contains("tw_id")) _dalej = EDrazenie.DostawyTowaru;
-                else if (wynik.Tabela.Columns.Contains("nzf_id")) _dalej = EDrazenie.SplatyRozrachunku;
                 else _dalej = EDrazenie.Brak;
                 // Columns are checked in a fixed order, so a table carrying both mr_id and dok_id
-                // drills into delivery movements, not document lines. The drill kind passed by the
+                // drills into delivery movements, not document lines, and one carrying nzf_id and dok_id
+                // into payments of the receivable. The drill kind passed by the
                 // caller is replaced as soon as a result arrives.
                 textBlockOpis.Text = _dalej == EDrazenie.PozycjeDokumentu
                     ? "Dwuklik na dokumencie pokazuje jego pozycje."

@@ -17,7 +17,8 @@ namespace BI.Dane.Raporty
         /// <summary>Ostatni dzień okresu własnego (włącznie).</summary>
         public DateTime? OkresDo { get; set; }
         public ETypDaty TypDaty { get; set; }
-        public EPorownanie Porownanie { get; set; }
+        /// <summary>Domyślnie poprzedni okres tej samej długości; Brak = bez porównania.</summary>
+        public EPorownanie Porownanie { get; set; } = EPorownanie.Okres;
         /// <summary>Okresy w kolumnach; Brak = bez przestawienia.</summary>
         public EGranulacja Przestawna { get; set; }
         /// <summary>Id wymiarów grupowania w kolejności (w rejestrze — kolumn grupowalnych); pusta = bez grupowania.</summary>
