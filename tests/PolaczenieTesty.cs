@@ -1,6 +1,7 @@
 using System;
 using System.Data.SqlClient;
 using System.Threading;
+using System.Threading.Tasks;
 using BI.Dane;
 using Xunit;
 
@@ -44,12 +45,22 @@ namespace BI.Testy
             Assert.StartsWith(poczatek, PolaczenieSubiekta.OpiszBlad(ex, dane));
         }
 
+        // Zapytanie, które na próbce trwa kilka sekund (ok. 120 mln wierszy iloczynu).
+        private const string KilkaSekund = "SELECT COUNT(*) FROM dbo.dok_Pozycja a CROSS JOIN dbo.dok_Pozycja b CROSS JOIN dbo.tw__Towar c";
+
         [Fact]
         public void PrzekroczonyLimitCzasuToBlad2()
         {
-            var ex = Assert.Throws<SqlException>(() => BazaSubiekta.WykonajTabele(SerwerTestowy.Dane(),
-                "SELECT COUNT(*) FROM dbo.dok_Pozycja a CROSS JOIN dbo.dok_Pozycja b CROSS JOIN dbo.dok_Pozycja c", null, 1, CancellationToken.None));
+            var ex = Assert.Throws<SqlException>(() => BazaSubiekta.WykonajTabele(SerwerTestowy.Dane(), KilkaSekund, null, 1, CancellationToken.None));
             Assert.Equal(-2, ex.Number);
+        }
+
+        [Fact]
+        public async Task AnulowanieWTrakcieZapytaniaToOperationCanceled()
+        {
+            using var anulowanie = new CancellationTokenSource(300);
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Task.Run(() =>
+                BazaSubiekta.WykonajTabele(SerwerTestowy.Dane(), KilkaSekund, null, 60, anulowanie.Token)));
         }
     }
 }

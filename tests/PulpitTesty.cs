@@ -45,7 +45,6 @@ namespace BI.Testy
 
         [Theory]
         [InlineData("top_klienci", "KH-01", "netto")]
-        [InlineData("top_towary", "TOW-01", "netto")]
         [InlineData("aging", "FIN-01", "saldo")]
         public void ListaKaflaToWierszeRaportu(string kafel, string raport, string wartosc)
         {

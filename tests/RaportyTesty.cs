@@ -217,10 +217,13 @@ namespace BI.Testy
         [Fact]
         public void PrognozaZHistoriiIZapotrzebowanie()
         {
-            // Trend 10 miesięcznie × sezonowość: grudzień dwa razy więcej, reszta po równo — prognoza odtwarza wzór.
-            var y = Enumerable.Range(0, 24).Select(i => (decimal)((100 + 10 * i) * ((i % 12) == 11 ? 2 : 1))).ToList();
-            var f = BI.Dane.Raporty.Definicje.PrognozaSprzedazy.Prognozuj(y, 1, 12);
-            Assert.True(f[11] > 1.8m * f[10] && f[1] > f[0], string.Join(" ", f));
+            // Poziom 1000, trend 10 miesięcznie × sezonowość: grudzień dwa razy więcej, reszta po równo. Prognoza kolejnego roku
+            // odtwarza ten wzór z dokładnością do 10% (sezonowość ze średnich miesięcy zawiera trochę trendu); bez trendu
+            // odchyłka przekracza 13% w każdym miesiącu, bez sezonowości grudzień wychodzi o połowę za mały.
+            Func<int, decimal> wzor = i => (1000 + 10 * i) * (i % 12 == 11 ? 2 : 1);
+            var f = BI.Dane.Raporty.Definicje.PrognozaSprzedazy.Prognozuj(Enumerable.Range(0, 24).Select(wzor).ToList(), 1, 12);
+            for (int k = 0; k < 12; k++)
+                Assert.InRange(f[k], 0.9m * wzor(24 + k), 1.1m * wzor(24 + k));
 
             var w = Raport("SPR-13");
             Assert.Equal(3, w.Tabela.Rows.Cast<DataRow>().Count(r => (string)r["rodzaj"] == "3. prognoza"));

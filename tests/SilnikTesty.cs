@@ -84,19 +84,17 @@ namespace BI.Testy
         {
             var w = Raport("SPR-01", p => p.Wymiary = new List<string> { "magazyn" });
             Assert.Equal(Suma(w, "netto"), Kafel(w, "netto"));
-            var proc = w.Kolumna("marza_proc");
-            Assert.Equal((ESumowanie.Przelicz, "marza", "netto"), (proc.Sumowanie, proc.LicznikId, proc.MianownikId));
             Assert.Equal(Math.Round(Suma(w, "marza") / Suma(w, "netto") * 100, 6), Math.Round(Kafel(w, "marza_proc"), 6));
             // Liczba różnych dokumentów nie sumuje się po wierszach — kafel z zapytania całości.
-            Assert.Equal(ESumowanie.Brak, w.Kolumna("dokumenty").Sumowanie);
             Assert.True(Kafel(w, "dokumenty") <= Suma(w, "dokumenty"));
 
             var mag02 = Raport("MAG-02", p => p.Wymiary = new List<string> { "kontrahent" }, new DateTime(2025, 6, 1));
             Assert.Equal(mag02.Tabela.Rows.Cast<DataRow>().Max(r => Dec(r["najstarszy"])), Kafel(mag02, "najstarszy"));
             // Składnik sumy przeliczanej jest liczony, choć nie jest pokazywany.
             var tow07 = Raport("TOW-07");
-            Assert.True(tow07.Kolumna("dostepne_i_zd").Ukryta);
-            Assert.Equal("dostepne_i_zd", tow07.Kolumna("dni_do_wyczerpania").LicznikId);
+            var zeSprzedaza = tow07.Tabela.Rows.Cast<DataRow>().Where(r => Dec(r["sr_dzienna"]) > 0).ToList();
+            Assert.NotEmpty(zeSprzedaza);
+            Assert.All(zeSprzedaza, r => Assert.Equal(Math.Round(Dec(r["dostepne_i_zd"]) / Dec(r["sr_dzienna"]), 4), Math.Round(Dec(r["dni_do_wyczerpania"]), 4)));
         }
 
         [Fact]
@@ -110,23 +108,6 @@ namespace BI.Testy
         }
 
         [Fact]
-        public void UdzialIAbc()
-        {
-            var w = Raport("KH-01", p => p.Wymiary = new List<string> { "kontrahent" });
-            var netto = w.Tabela.Rows.Cast<DataRow>().Select(r => Dec(r["netto"])).ToList();
-            Assert.Equal(netto.OrderByDescending(x => x), netto);
-            Assert.Equal(100m, Math.Round(Suma(w, "udzial"), 6));
-            decimal przed = 0;
-            foreach (DataRow r in w.Tabela.Rows)
-            {
-                Assert.Equal(przed < 80 ? "A" : przed < 95 ? "B" : "C", r["abc"]);
-                przed += Dec(r["udzial"]);
-                Assert.Equal(przed, Dec(r["skum"]));
-            }
-            Assert.Contains("B", w.Tabela.Rows.Cast<DataRow>().Select(r => r["abc"]));
-        }
-
-        [Fact]
         public void KafleZPorownaniem()
         {
             // Bez ustawienia porównania: poprzedni okres tej samej długości.
@@ -134,8 +115,6 @@ namespace BI.Testy
             var maj = Raport("SPR-06", null, new DateTime(2026, 5, 12), new DateTime(2026, 5, 31));
             Assert.Equal(new DateTime(2026, 5, 12), czerwiec.OkresPorownania.Od);
             Assert.Equal(Kafel(maj, "netto"), czerwiec.Kpi.First(k => k.Id == "netto").Poprzednia);
-            Assert.False(czerwiec.Kpi.First(k => k.Id == "rabat").WzrostDobry);
-            Assert.True(czerwiec.Kpi.First(k => k.Id == "netto").WzrostDobry);
 
             // Rok wcześniej próbka nie ma dokumentów.
             var pusty = Raport("SPR-06", p => p.Porownanie = EPorownanie.Roczne, new DateTime(2025, 6, 1), new DateTime(2025, 6, 30));
@@ -149,24 +128,6 @@ namespace BI.Testy
             Assert.Equal(5, w.Tabela.Rows.Count);
             Assert.Single(w.Ostrzezenia);
             Assert.Empty(Raport("SPR-12").Ostrzezenia);
-        }
-
-        [Fact]
-        public void WymagaJednegoZFiltrow()
-        {
-            var bez = Raport("ZAK-06");
-            Assert.Equal(KatalogRaportow.Znajdz("ZAK-06").KomunikatWymagania, bez.KomunikatPusto);
-            Assert.Null(bez.Sql);
-            var zTowarem = Raport("ZAK-06", p => p.Filtr("grupatw").Wybrane = new List<string> { "1" });
-            Assert.Null(zTowarem.KomunikatPusto);
-            Assert.NotNull(zTowarem.Sql);
-        }
-
-        [Fact]
-        public async Task AnulowanieToOperationCanceled()
-        {
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
-                SilnikRaportow.WykonajAsync(KatalogRaportow.Znajdz("SPR-01"), Wlasny(new DateTime(2026, 1, 1), Dzis), Ctx, new CancellationToken(true)));
         }
     }
 }

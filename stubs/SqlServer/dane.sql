@@ -297,6 +297,7 @@ BEGIN
         FOR i IN 1 .. gen.los(3) LOOP
             v := 1 + gen.los(18);
             v_kh := (ARRAY[1, 1, 2, 3, 3, 4, 5, 6, 7, 8, 9, 10, 12, 13, 1, 3, 7, 9])[v];
+            -- klient 13 kupuje dopiero od września 2025 (KH-02: „Obiecujący nowi”)
             CONTINUE WHEN v_kh = 13 AND d < '2025-09-01';
             PERFORM gen.sprzedaz(2, d + i * interval '1 hour', v_kh, 1);
         END LOOP;
@@ -397,6 +398,8 @@ END $$;
 UPDATE dok__Dokument SET dok_TransakcjaId = 2 WHERE dok_Typ IN (1, 5) AND dok_PlatnikId = 17;
 
 UPDATE dok__Dokument SET dok_PlatnikId = 1, dok_OdbiorcaId = 1 WHERE dok_PlatnikId > 20;
+-- klient 5 przestaje kupować w marcu 2026 (KH-04: „utracony”): jego późniejsze dokumenty przechodzą na kontrahenta 1
+UPDATE dok__Dokument SET dok_PlatnikId = 1, dok_OdbiorcaId = 1 WHERE dok_PlatnikId = 5 AND dok_DataWyst >= '2026-03-01';
 
 -- ————————————————————————— rozrachunki i zapłaty
 
