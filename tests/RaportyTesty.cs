@@ -294,6 +294,15 @@ namespace BI.Testy
         }
 
         [Fact]
+        public void ChurnLiczyAktywnychTakzeGdyUkryci()
+        {
+            var wszyscy = Raport("KH-04", p => p.Filtr("tylko_zagrozeni").Tekst = "0");
+            int aktywni = wszyscy.Tabela.Rows.Cast<DataRow>().Count(r => (string)r["status"] == "1. aktywny");
+            Assert.True(aktywni > 0);
+            Assert.Equal(aktywni, Kafel(Raport("KH-04"), "akt"));
+        }
+
+        [Fact]
         public void KartaKlienta()
         {
             var w = Raport("KH-09", p => p.Filtr("kontrahent_txt").Tekst = "Budmax");

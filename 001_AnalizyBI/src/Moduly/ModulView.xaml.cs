@@ -88,6 +88,9 @@ namespace AnalizyBI.Moduly
                 pulpitView.PodmiotZmieniony();
                 return;
             }
+            // After a switch away from Pulpit the title and the list come back in its place.
+            labelTytul.Visibility = Visibility.Visible;
+            if (pulpitView.Visibility == Visibility.Visible) { pulpitView.Visibility = Visibility.Collapsed; scrollLista.Visibility = Visibility.Visible; }
 
             // sekcja „ULUBIONE" na górze
             var ulubione = KatalogRaportow.DlaModulu(Modul).Where(r => JestUlubiony(r.Id)).ToList();

@@ -533,7 +533,7 @@ namespace AnalizyBI.Pulpit
 
             // A cancelled load leaves the tile empty: Wynik was cleared at the start and the error
             // panel stays hidden.
-            if (anulowano) { k.Status.Text = "anulowano"; return; }
+            if (anulowano) { k.Status.Text = "anulowano"; OdswiezStanCalosci(); return; }
             if (blad != null)
             {
                 Loguj("Pulpit, kafel " + k.Def.Id + " nieudany: " + blad, ERodzajInfo.Blad);
@@ -541,6 +541,7 @@ namespace AnalizyBI.Pulpit
                     k.Wynik?.RaportId ?? k.Def.RaportId ?? "PUL-01");
                 k.Blad.Visibility = Visibility.Visible;
                 k.Status.Text = "błąd";
+                OdswiezStanCalosci();
                 return;
             }
 

@@ -1127,6 +1127,7 @@ namespace AnalizyBI.Raporty
             {
                 _opisWykresu = Wykres.Zbuduj(chart, pie, _wynik, wykres, miara,
                     wykres == BI.Dane.EWykres.Pareto ? null : miara2, _wykresWiersze);
+                textBlockWykresPusty.Text = "Brak danych do wykresu";
                 textBlockWykresPusty.Visibility = _opisWykresu.Wiersze.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
                 // legenda z serii widocznego wykresu
                 Legenda.Zbuduj(panelLegenda, pie.Visibility == Visibility.Visible ? pie.Series : chart.Series, _ukryteSerie);

@@ -70,17 +70,17 @@ namespace BI.Dane.Raporty
             return nazwy[n - 1] + " (" + rodzaj + " " + n + ")";
         }
 
-        public static SlownikiPodmiotu ZCache(string baza)
+        public static SlownikiPodmiotu ZCache(string klucz)
         {
             SlownikiPodmiotu s;
-            // ZCache and Wyczysc look up by the bare name passed in, while Wczytaj stores under
-            // "server|database", so a name without the server part finds nothing.
-            return baza != null && _cache.TryGetValue(baza, out s) ? s : null;
+            // ZCache and Wyczysc take the same "server|database" key that Wczytaj stores under
+            // (RaportView builds it the same way); a bare database name finds nothing.
+            return klucz != null && _cache.TryGetValue(klucz, out s) ? s : null;
         }
 
-        public static void Wyczysc(string baza)
+        public static void Wyczysc(string klucz)
         {
-            if (baza != null) { SlownikiPodmiotu x; _cache.TryRemove(baza, out x); }
+            if (klucz != null) { SlownikiPodmiotu x; _cache.TryRemove(klucz, out x); }
         }
 
         public static SlownikiPodmiotu Wczytaj(DanePolaczenia dane, int limitSek, CancellationToken anulowanie, bool wymus = false)

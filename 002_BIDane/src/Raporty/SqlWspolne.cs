@@ -19,7 +19,7 @@ namespace BI.Dane.Raporty
         public const string NazwaKontrahenta = "ISNULL(ak.adr_Nazwa, '(brak)')";
 
         public const string NazwaUzytkownika =
-            "ISNULL(RTRIM(LTRIM(ISNULL(u.uz_Imie, '') + ' ' + ISNULL(u.uz_Nazwisko, ''))), '(brak)')";
+            "ISNULL(NULLIF(RTRIM(LTRIM(ISNULL(u.uz_Imie, '') + ' ' + ISNULL(u.uz_Nazwisko, ''))), ''), '(brak)')";
 
         /// <summary>
         /// Koszt pozycji: wartość magazynowa (ob_WartMag), gdy pozycja ma dokument magazynowy;

@@ -105,7 +105,7 @@ namespace BI.Dane.Raporty.Definicje
             yield return new Wymiar("magazyn", "Magazyn", "d.dok_MagId", "m.mag_Nazwa", EGranulacja.Brak).Wymaga("m");
             yield return new Wymiar("wystawil", "Wystawił", "d.dok_Wystawil", "d.dok_Wystawil", EGranulacja.Brak);
             yield return new Wymiar("operator", "Operator", "d.dok_PersonelId",
-                "ISNULL(RTRIM(LTRIM(ISNULL(u.uz_Imie, '') + ' ' + ISNULL(u.uz_Nazwisko, ''))), '(brak)')", EGranulacja.Brak).Wymaga("u");
+                "ISNULL(NULLIF(RTRIM(LTRIM(ISNULL(u.uz_Imie, '') + ' ' + ISNULL(u.uz_Nazwisko, ''))), ''), '(brak)')", EGranulacja.Brak).Wymaga("u");
             yield return new Wymiar("kategoria", "Kategoria dokumentu", "d.dok_KatId", "kat.kat_Nazwa", EGranulacja.Brak).Wymaga("kat");
             foreach (var w in Wspolne.Czas()) yield return w;
             foreach (var w in Wspolne.Towar()) yield return w;
@@ -393,7 +393,7 @@ namespace BI.Dane.Raporty.Definicje
                 .Wymiar(new Wymiar("magazyn", "Magazyn", "d.dok_MagId", "m.mag_Nazwa", EGranulacja.Brak).Wymaga("m"))
                 .Wymiar(new Wymiar("wystawil", "Handlowiec (wystawił)", "d.dok_Wystawil", "d.dok_Wystawil", EGranulacja.Brak))
                 .Wymiar(new Wymiar("operator", "Operator", "d.dok_PersonelId",
-                    "ISNULL(RTRIM(LTRIM(ISNULL(u.uz_Imie, '') + ' ' + ISNULL(u.uz_Nazwisko, ''))), '(brak)')", EGranulacja.Brak).Wymaga("u"))
+                    "ISNULL(NULLIF(RTRIM(LTRIM(ISNULL(u.uz_Imie, '') + ' ' + ISNULL(u.uz_Nazwisko, ''))), ''), '(brak)')", EGranulacja.Brak).Wymaga("u"))
                 .Wymiary_(Wspolne.Kontrahent("Kontrahent"))
                 .Filtr(new DefinicjaFiltru("typdok", "Typ zamówienia", ESlownik.Brak, "d.dok_Typ IN ({in})")
                 {
@@ -480,7 +480,7 @@ namespace BI.Dane.Raporty.Definicje
                 .Wymiar(new Wymiar("kategoria", "Kategoria dokumentu", "d.dok_KatId", "kat.kat_Nazwa", EGranulacja.Brak).Wymaga("kat"))
                 .Wymiar(new Wymiar("wystawil", "Wystawił", "d.dok_Wystawil", "d.dok_Wystawil", EGranulacja.Brak))
                 .Wymiar(new Wymiar("operator", "Operator", "d.dok_PersonelId",
-                    "ISNULL(RTRIM(LTRIM(ISNULL(u.uz_Imie, '') + ' ' + ISNULL(u.uz_Nazwisko, ''))), '(brak)')", EGranulacja.Brak).Wymaga("u"))
+                    "ISNULL(NULLIF(RTRIM(LTRIM(ISNULL(u.uz_Imie, '') + ' ' + ISNULL(u.uz_Nazwisko, ''))), ''), '(brak)')", EGranulacja.Brak).Wymaga("u"))
                 .Wymiar(new Wymiar("mag_do", "Magazyn docelowy (MM)", "d.dok_OdbiorcaId", "mdo.mag_Nazwa", EGranulacja.Brak).Wymaga("mdo"))
                 .Wymiary_(Wspolne.Towar())
                 .Wymiary_(Wspolne.Kontrahent("Kontrahent"))

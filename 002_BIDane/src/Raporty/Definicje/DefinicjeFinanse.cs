@@ -82,9 +82,9 @@ namespace BI.Dane.Raporty.Definicje
             yield return new Wymiar("cechakh", "Cecha kontrahenta", "ckh.ckh_Id", "ckh.ckh_Nazwa", EGranulacja.Brak).Wymaga("ckh")
                 .ZOpisem("Kontrahent z kilkoma cechami liczy się w każdej z nich.", true);
             yield return new Wymiar("opiekun", "Opiekun klienta", "k.kh_IdOpiekun",
-                "ISNULL(RTRIM(LTRIM(ISNULL(op.uz_Imie, '') + ' ' + ISNULL(op.uz_Nazwisko, ''))), '(brak)')", EGranulacja.Brak).Wymaga("op");
+                "ISNULL(NULLIF(RTRIM(LTRIM(ISNULL(op.uz_Imie, '') + ' ' + ISNULL(op.uz_Nazwisko, ''))), ''), '(brak)')", EGranulacja.Brak).Wymaga("op");
             yield return new Wymiar("wystawil", "Handlowiec (wystawił dokument)", "d.dok_Wystawil", "d.dok_Wystawil", EGranulacja.Brak);
-            yield return new Wymiar("operator", "Operator dokumentu", "d.dok_PersonelId", "ISNULL(RTRIM(LTRIM(ISNULL(u.uz_Imie, '') + ' ' + ISNULL(u.uz_Nazwisko, ''))), '(brak)')", EGranulacja.Brak).Wymaga("u");
+            yield return new Wymiar("operator", "Operator dokumentu", "d.dok_PersonelId", "ISNULL(NULLIF(RTRIM(LTRIM(ISNULL(u.uz_Imie, '') + ' ' + ISNULL(u.uz_Nazwisko, ''))), ''), '(brak)')", EGranulacja.Brak).Wymaga("u");
             yield return new Wymiar("magazyn", "Magazyn dokumentu", "d.dok_MagId", "m.mag_Nazwa", EGranulacja.Brak).Wymaga("m");
             yield return new Wymiar("wojewodztwo", "Województwo", "ak.adr_IdWojewodztwo", "woj.woj_Nazwa", EGranulacja.Brak).Wymaga("ak", "woj");
             yield return new Wymiar("branza", "Branża", "k.kh_IdBranza", "bra.bra_Nazwa", EGranulacja.Brak).Wymaga("bra");
@@ -164,7 +164,7 @@ namespace BI.Dane.Raporty.Definicje
             yield return new Wymiar("kontrahent", kto, "k.kh_Id", "ISNULL(ak.adr_Nazwa, '(brak)')", EGranulacja.Brak).Wymaga("ak");
             yield return new Wymiar("grupakh", "Grupa kontrahentów", "k.kh_IdGrupa", "gk.grk_Nazwa", EGranulacja.Brak).Wymaga("gk");
             yield return new Wymiar("opiekun", "Opiekun klienta", "k.kh_IdOpiekun",
-                "ISNULL(RTRIM(LTRIM(ISNULL(op.uz_Imie, '') + ' ' + ISNULL(op.uz_Nazwisko, ''))), '(brak)')", EGranulacja.Brak).Wymaga("op");
+                "ISNULL(NULLIF(RTRIM(LTRIM(ISNULL(op.uz_Imie, '') + ' ' + ISNULL(op.uz_Nazwisko, ''))), ''), '(brak)')", EGranulacja.Brak).Wymaga("op");
             yield return new Wymiar("wystawil", "Handlowiec (wystawił dokument)", "d.dok_Wystawil", "d.dok_Wystawil", EGranulacja.Brak);
             yield return new Wymiar("wojewodztwo", "Województwo", "ak.adr_IdWojewodztwo", "woj.woj_Nazwa", EGranulacja.Brak).Wymaga("ak", "woj");
             // These buckets are coarser than the aging buckets (1–7, 8–30, 31–60, over 60). Keys

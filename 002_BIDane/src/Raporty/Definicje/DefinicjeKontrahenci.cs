@@ -610,9 +610,9 @@ namespace BI.Dane.Raporty.Definicje
                 // They match the text in the KH-04 description and in the "spoznienie" column
                 // description.
                 int status = spoznienie > (decimal)2 * 2 ? 2 : spoznienie > (decimal)2 ? 1 : 0;
-                // With the switch on, active customers are skipped before a row is built. They are
-                // also not counted in licznikStatus, so the "Aktywni" tile is 0 in that mode.
-                if (tylkoZagrozeni && status == 0) continue;
+                // With the switch on, active customers are counted for the "Aktywni" tile and
+                // skipped before a row is built.
+                if (tylkoZagrozeni && status == 0) { licznikStatus[0]++; continue; }
                 // Turnover sums every day-row of the customer in the period; NULL counts as 0.
                 decimal netto = grupa.Sum(r => r["netto"] is DBNull ? 0m : Convert.ToDecimal(r["netto"], CultureInfo.InvariantCulture));
                 // Active span in months, with a floor of 1. The same first and last day gives 1. A
@@ -819,7 +819,7 @@ namespace BI.Dane.Raporty.Definicje
                 "FROM dbo.nz_FinanseSplata sp JOIN dbo.nz__Finanse f ON f.nzf_Id = sp.nzs_IdDlugu AND f.nzf_Typ = 39 AND f.nzf_TypObiektu = 1\n" +
                 "WHERE f.nzf_IdObiektu = @kh AND sp.nzs_Data >= @od24", prm, ct).Rows[0];
             const string A3 = "3. Należności i płatności";
-            dodaj(A3, "Należności otwarte", nal["n"] + " rozrachunków, po terminie " + Convert.ToDecimal(nal["po"]).ToString("N2", CultureInfo.CurrentCulture) + (nal["najst"] is DBNull ? "" : ", najstarsza " + nal["najst"] + " dni po terminie"),
+            dodaj(A3, "Należności otwarte", nal["n"] + " rozrachunków, po terminie " + Convert.ToDecimal(nal["po"]).ToString("N2", CultureInfo.CurrentCulture) + (nal["najst"] is DBNull || Convert.ToInt32(nal["najst"]) <= 0 ? "" : ", najstarsza " + nal["najst"] + " dni po terminie"),
                 Convert.ToDecimal(nal["saldo"]), Convert.ToDecimal(nal["po"]), null);
             decimal? sr = spl["sr"] is DBNull ? (decimal?)null : Convert.ToDecimal(spl["sr"]);
             // The same A–D scale as the KH-12 scoring, but computed over 24 months rather than 365

@@ -45,7 +45,7 @@ namespace BI.Dane.Raporty.Definicje
             yield return new Wymiar("wystawil", "Handlowiec (wystawił)", "d.dok_Wystawil", "d.dok_Wystawil")
                 .ZOpisem("Osoba z pola „Wystawił” dokumentu (dok_Wystawil) — Subiekt wpisuje tam operatora, użytkownik może zmienić.");
             yield return new Wymiar("operator", "Operator (zalogowany)", "d.dok_PersonelId",
-                "ISNULL(RTRIM(LTRIM(ISNULL(u.uz_Imie, '') + ' ' + ISNULL(u.uz_Nazwisko, ''))), '(brak)')").Wymaga("u")
+                "ISNULL(NULLIF(RTRIM(LTRIM(ISNULL(u.uz_Imie, '') + ' ' + ISNULL(u.uz_Nazwisko, ''))), ''), '(brak)')").Wymaga("u")
                 .ZOpisem("Operator Subiekta zalogowany przy zapisie dokumentu (dok_PersonelId).");
             yield return new Wymiar("waluta", "Waluta dokumentu", "d.dok_Waluta", "d.dok_Waluta");
             // Level 0 is the catalogue price. Levels 1–10 take their names from twp and fall back
@@ -76,7 +76,7 @@ namespace BI.Dane.Raporty.Definicje
             yield return new Wymiar("wojewodztwo", "Województwo", "ak.adr_IdWojewodztwo", "woj.woj_Nazwa").Wymaga("k", "ak", "woj");
             yield return new Wymiar("panstwo", "Państwo", "ak.adr_IdPanstwo", "pan.pa_Nazwa").Wymaga("k", "ak", "pan");
             yield return new Wymiar("miejscowosc", "Miejscowość", "ak.adr_Miejscowosc", "ak.adr_Miejscowosc").Wymaga("k", "ak");
-            yield return new Wymiar("opiekun", "Opiekun klienta", "k.kh_IdOpiekun", "ISNULL(RTRIM(LTRIM(ISNULL(op.uz_Imie, '') + ' ' + ISNULL(op.uz_Nazwisko, ''))), '(brak)')").Wymaga("k", "op");
+            yield return new Wymiar("opiekun", "Opiekun klienta", "k.kh_IdOpiekun", "ISNULL(NULLIF(RTRIM(LTRIM(ISNULL(op.uz_Imie, '') + ' ' + ISNULL(op.uz_Nazwisko, ''))), ''), '(brak)')").Wymaga("k", "op");
             yield return new Wymiar("branza", "Branża", "k.kh_IdBranza", "bra.bra_Nazwa").Wymaga("k", "bra");
             yield return new Wymiar("region", "Region", "k.kh_IdRegion", "reg.reg_Nazwa").Wymaga("k", "reg");
             yield return new Wymiar("zrodlo", "Źródło pozyskania", "k.kh_IdPozyskany", "zpo.zpo_Nazwa").Wymaga("k", "zpo");
